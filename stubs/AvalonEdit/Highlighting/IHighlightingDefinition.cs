@@ -1,0 +1,54 @@
+// Stand-in for the outside library AvalonEdit (ICSharpCode.AvalonEdit), which no package registry
+// here serves: a highlighting definition is only its name ("C#", "TSQL", "JavaScript" ...); the
+// stand-in editor shows plain text without colouring.
+using System;
+using System.ComponentModel;
+using System.Globalization;
+
+namespace ICSharpCode.AvalonEdit.Highlighting
+{
+    /// <summary>
+    /// A syntax highlighting definition, settable from XAML by its name.
+    /// </summary>
+    [TypeConverter(typeof(HighlightingDefinitionTypeConverter))]
+    public interface IHighlightingDefinition
+    {
+        string Name { get; }
+    }
+
+    internal sealed class HighlightingDefinition : IHighlightingDefinition
+    {
+        public HighlightingDefinition(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+
+    /// <summary>
+    /// Turns the name written in XAML into a definition.
+    /// </summary>
+    public sealed class HighlightingDefinitionTypeConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+        {
+            return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            var name = value as string;
+            if (name != null)
+            {
+                return string.IsNullOrWhiteSpace(name) ? null : new HighlightingDefinition(name.Trim());
+            }
+            return base.ConvertFrom(context, culture, value);
+        }
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in for the outside library FastReport, a report renderer that no package registry here
+// serves: the report's dictionary of data sources, those the template declares and those
+// registered from a DataSet.
+using System.Collections.ObjectModel;
+using System.Data;
+
+namespace FastReport.Data
+{
+    public class Dictionary
+    {
+        public DataSourceCollection DataSources { get; } = new DataSourceCollection();
+    }
+
+    public class DataSourceCollection : Collection<DataSourceBase>
+    {
+    }
+
+    public class DataSourceBase
+    {
+        public string Name { get; set; }
+
+        /// <summary>
+        /// The registered rows; null for a source the template only declares.
+        /// </summary>
+        public DataTable Table { get; set; }
+
+        public bool Enabled { get; set; }
+    }
+}
