@@ -7,7 +7,6 @@ using System.Windows.Input;
 using ObdeNix.Report.ViewModels;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base;
-using SQLServer2MongoDb.Base.Extensions;
 
 namespace SQLServer2MongoDb.Models
 {
@@ -322,28 +321,28 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public bool Parse(int serverType, DataRow row, ref int index)
         {
-            if (serverType == (int)ConnectionJsonFile.ServerTypeMethodMongo.MsSQL || serverType == (int)ConnectionJsonFile.ServerTypeMethodMongo.megaSAP)
+            if (serverType == (int)ServerTypeEnum.SQLServer || serverType == (int)ServerTypeEnum.MySQL)
             {
                 return ParseSQL(row, ref index);
             }
-            else if (serverType == (int)ConnectionJsonFile.ServerTypeMethodMongo.Oracle)
+            else if (serverType == (int)ServerTypeEnum.Oracle)
             {
                 return ParseOracle(row, ref index);
             }
-            else if (serverType == (int)ConnectionJsonFile.ServerTypeMethodMongo.Excel)
+            else if (serverType == (int)ServerTypeEnum.Excel)
             {
                 return ParseExcel(row, ref index);
             }
-            else if (serverType == (int)ConnectionJsonFile.ServerTypeMethodMongo.Csv)
+            else if (serverType == (int)ServerTypeEnum.CSV)
             {
                 return ParseCSV(row, ref index);
             }
-            else if (serverType == (int)ConnectionJsonFile.ServerTypeMethodMongo.Api)
+            else if (serverType == (int)ServerTypeEnum.API)
             {
                 return ParseApi(row, ref index);
 
             }
-            else if (serverType == (int)ConnectionJsonFile.ServerTypeMethodMongo.Mongo)
+            else if (serverType == (int)ServerTypeEnum.MongoDB)
             {
                 return ParseMongo(row, ref index);
             }

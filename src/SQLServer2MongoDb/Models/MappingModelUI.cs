@@ -28,10 +28,7 @@ using SQLServer2MongoDb.Views;
 using ObdeNix.CrossSync.Windows;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Highlighting;
-using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using SQLServer2MongoDb.Windows;
-using ICSharpCode.AvalonEdit.Folding;
-using MongoDB.Bson.IO;
 using SQLServer2MongoDb.Services;
 using ObdeNix.Report.ViewModels;
 
@@ -725,12 +722,12 @@ namespace SQLServer2MongoDb.Models
         {
             try
             {
-                IsApiServerType = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.API_Rest;
+                IsApiServerType = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.API;
                 IsMongoDbServerType = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB;
                 AllowAddNewField = IsApiServerType || IsMongoDbServerType || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV;
                 AllowChangeDataIndex = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Excel;
                 AllowMakeJoinColumn = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL ||
-                    _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.MSSQLServer ||
+                    _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer ||
                     _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle;
                 // Headerless CSV or Excel allows adding fields by hand, since the file gives no
                 // names; CSV already allows it with a header.
@@ -743,7 +740,7 @@ namespace SQLServer2MongoDb.Models
                 }
                 switch (_sqlConnectionInfo.ServerType)
                 {
-                    case (int)ServerTypeEnum.MSSQLServer:
+                    case (int)ServerTypeEnum.SQLServer:
                         var sqlMsSqlColInfomation = $@"SELECT *
                     FROM INFORMATION_SCHEMA.COLUMNS
                     WHERE TABLE_NAME = '{EscapeSqlValue(_sqlConnectionInfo.NaturalTableName)}' AND TABLE_CATALOG = '{EscapeSqlValue(_sqlConnectionInfo.DatabaseName)}'
@@ -793,7 +790,7 @@ namespace SQLServer2MongoDb.Models
                             _sqlConnectionInfo.StartRowIndex,
                             _sqlConnectionInfo.NoFileHeader ? _sqlConnectionInfo.TotalColumn : -1,
                             true);
-                    case (int)ServerTypeEnum.API_Rest:
+                    case (int)ServerTypeEnum.API:
                         // API and MongoDB sources are not queried again once an update-mode data
                         // source is filled.
                         if (_tableDataSrc.IsUpdateMode && _tableDataSrc.IsFilled)

@@ -7,7 +7,7 @@ using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.WebServer;
-using SQLServer2MongoDb.WebServer.Route;
+using static SQLServer2MongoDb.WebServer.Route;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

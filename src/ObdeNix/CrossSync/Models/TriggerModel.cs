@@ -1,5 +1,4 @@
 using ObdeNix.CrossSync.Models;
-using ObdeNix.CrossSync.ViewModels;
 using ObdeNix.CrossSync.Views.Query;
 using ObdeNix.CrossSync.Windows;
 using Newtonsoft.Json;
@@ -215,14 +214,14 @@ namespace ObdeNix.CrossSync.Models
             {
                 trigger.CopyFrom(triggerInfoUserControl.TriggerInfo);
                 trigger.UpdateDetail();
-                CSharpScriptEngine2.UpdateTrigger(trigger);
+                CSharpScriptEngine.UpdateTrigger(trigger);
                 this.SortTriggers();
             }
         }
 
         private void HandleDeleteTriggerClick(TriggerInfoModel trigger)
         {
-            CSharpScriptEngine2.UpdateTrigger(trigger);
+            CSharpScriptEngine.UpdateTrigger(trigger);
             this.Triggers.Remove(trigger);
         }
 
