@@ -10,8 +10,6 @@ using Microsoft.Win32;
 using ObdeNix.CrossSync.Base;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
-using ObdeNix.CrossSync.Helpers;
-using SQLServer2MongoDb.Managers;
 using ObdeNix.CrossSync.Models;
 using SQLServer2MongoDb.Settings;
 using MongoDB.Driver;
@@ -28,7 +26,6 @@ using System.Windows.Threading;
 using ObdeNix.Report.Helpers;
 using System.ComponentModel;
 using ObdeNix.Report.Services;
-using ObdeNix.CrossSync.Interfaces;
 
 namespace SQLServer2MongoDb
 {
@@ -91,10 +88,12 @@ namespace SQLServer2MongoDb
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            CSharpScriptEngine.Initialize();
             CSharpScriptEngine2.Initialize();
             this.UpdateStyles();
             Global.LayoutViewModel = new LayoutViewModel();
             ReportService.Start();
+            QueryService.Instance.Start(Global.LayoutViewModel.QueryTabs);
             // The view model must exist before it becomes the DataContext, because the tab
             // bindings read DisplayQueryTabs from it.
             this.DataContext = Global.LayoutViewModel;

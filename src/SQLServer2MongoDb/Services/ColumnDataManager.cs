@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Models.MapFunction;
 
 namespace SQLServer2MongoDb.Services {
     /// <summary>

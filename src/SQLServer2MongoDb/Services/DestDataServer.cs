@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Models.ConnectionInfo;
 using SQLServer2MongoDb.Util;
 using System;
 using System.Collections.Generic;
@@ -63,12 +62,12 @@ namespace SQLServer2MongoDb.Services {
         /// </summary>
         public void ReOpenForMongoDb()
         {
-            if (_query.MongoDBConnectionInfo.ServerType == (int)DataServerTypeEnum.MongoDB && _mongoDb == null)
+            if (_query.MongoDBConnectionInfo.ServerType == (int)Models.ServerTypeEnum.MongoDB && _mongoDb == null)
             {
                 _mongoDb = MongoDbHelper.ConnectMongoDb(_query.MongoDBConnectionInfo, _query.Query.Id);
                 _mongoDbCollection = _mongoDb.GetCollection(_query.MongoDBConnectionInfo.CollectionName);
             }
-            if (_query.SQLConnectionInfo.ServerType == (int)DataServerTypeEnum.MongoDB && _srcMongoDb == null && _mongoDb == null)
+            if (_query.SQLConnectionInfo.ServerType == (int)Models.ServerTypeEnum.MongoDB && _srcMongoDb == null && _mongoDb == null)
             {
                 _srcMongoDb = MongoDbHelper.ConnectMongoDb(_query.SQLConnectionInfo, _query.Query.Id);
                 _srcMongoDbConnection = _srcMongoDb.GetCollection(_query.SQLConnectionInfo.DatabaseName);
@@ -101,12 +100,12 @@ namespace SQLServer2MongoDb.Services {
         {
             switch (_query.MongoDBConnectionInfo.ServerType)
             {
-                case (int)DataServerTypeEnum.MongoDB:
+                case (int)Models.ServerTypeEnum.MongoDB:
                     _query.AddLog(LogItem.Info("Connect to MongoDB..."));
                     _mongoDb = MongoDbHelper.ConnectMongoDb(_query.MongoDBConnectionInfo, _query.Query.Id);
                     _mongoDbCollection = _mongoDb.GetCollection(_query.MongoDBConnectionInfo.CollectionName);
                     break;
-                case (int)DataServerTypeEnum.MSSQLServer:
+                case (int)Models.ServerTypeEnum.SQLServer:
                     // Connect server to SQL
                     _query.AddLog(LogItem.Info("Connect to SQL Server..."));
                     _sqlConnection = SQLServerHelper.ConnectToDb(_query.MongoDBConnectionInfo);
@@ -186,7 +185,7 @@ namespace SQLServer2MongoDb.Services {
                         KeyColumn = src.KeyColumn;
                     }
                     break;
-                case (int)DataServerTypeEnum.MySQLServer:
+                case (int)Models.ServerTypeEnum.MySQL:
                     _query.AddLog(LogItem.Info("Connect to MySQL..."));
                     _mysqlConnection = MySQLHelper.ConnectToDb(_query.MongoDBConnectionInfo);
                     // Unlike the SQL Server case, the lists are only created here when src is
@@ -243,7 +242,7 @@ namespace SQLServer2MongoDb.Services {
                         KeyColumn = src.KeyColumn;
                     }
                     break;
-                case (int)DataServerTypeEnum.ExportExcelFile:
+                case (int)Models.ServerTypeEnum.Excel:
                     {
                         // Export targets buffer rows in ExportDataValues until ExportToFile writes
                         // them.
@@ -252,14 +251,14 @@ namespace SQLServer2MongoDb.Services {
                         ExportDataValues = new List<Dictionary<string, object>>();
                     }
                     break;
-                case (int)DataServerTypeEnum.ExportCSVFile:
+                case (int)Models.ServerTypeEnum.CSV:
                     {
                         ExportFilePath = _query.MongoDBConnectionInfo.CreateExportPath();
                         IsExportData = true;
                         ExportDataValues = new List<Dictionary<string, object>>();
                     }
                     break;
-                case (int)DataServerTypeEnum.PostToAPI:
+                case (int)Models.ServerTypeEnum.API:
                     {
                         IsSaveToAPI = true;
                     }
@@ -267,7 +266,7 @@ namespace SQLServer2MongoDb.Services {
             }
 
             // A MongoDB source is opened here only when the target is not MongoDB.
-            if (_mongoDb == null && _query.SQLConnectionInfo.ServerType == (int)DataServerTypeEnum.MongoDB) {
+            if (_mongoDb == null && _query.SQLConnectionInfo.ServerType == (int)Models.ServerTypeEnum.MongoDB) {
                 _srcMongoDb = MongoDbHelper.ConnectMongoDb(_query.SQLConnectionInfo, _query.Query.Id);
                 _srcMongoDbConnection = _srcMongoDb.GetCollection(_query.SQLConnectionInfo.DatabaseName);
             }
@@ -281,7 +280,7 @@ namespace SQLServer2MongoDb.Services {
         {
             switch (_query.MongoDBConnectionInfo.ServerType)
             {
-                case (int)DataServerTypeEnum.MongoDB:
+                case (int)Models.ServerTypeEnum.MongoDB:
                     if (_mongoDb != null)
                     {
                         _mongoDb.Close();
@@ -289,25 +288,25 @@ namespace SQLServer2MongoDb.Services {
                     _mongoDb = null;
                     _mongoDbCollection = null;
                     break;
-                case (int)DataServerTypeEnum.MSSQLServer:
+                case (int)Models.ServerTypeEnum.SQLServer:
                     if (_sqlConnection != null)
                     {
                         _sqlConnection.Close();
                     }
                     break;
-                case (int)DataServerTypeEnum.MySQLServer:
+                case (int)Models.ServerTypeEnum.MySQL:
                     if (_mysqlConnection != null)
                     {
                         _mysqlConnection.Close();
                     }
                     break;
-                case (int)DataServerTypeEnum.ExportExcelFile:
+                case (int)Models.ServerTypeEnum.Excel:
                     {
                         ExportDataValues = null;
                         ExportFilePath = null;
                     }
                     break;
-                case (int)DataServerTypeEnum.ExportCSVFile:
+                case (int)Models.ServerTypeEnum.CSV:
                     {
                         ExportDataValues = null;
                         ExportFilePath = null;
@@ -362,7 +361,7 @@ namespace SQLServer2MongoDb.Services {
 
             switch (_query.MongoDBConnectionInfo.ServerType)
             {
-                case (int)DataServerTypeEnum.ExportExcelFile:
+                case (int)Models.ServerTypeEnum.Excel:
                     _query.MongoDBConnectionInfo.CopyExcelTemplate(false);
                     string excelFilePath = ExcelHelper.ExportFile(ExportFilePath, _query.MongoDBConnectionInfo.GetExportFileName(),
                         _query.MongoDBConnectionInfo.DatabaseName,
@@ -392,7 +391,7 @@ namespace SQLServer2MongoDb.Services {
                         this.ExportFilePath = urlExcelPath;
                     }
                     break;
-                case (int)DataServerTypeEnum.ExportCSVFile:
+                case (int)Models.ServerTypeEnum.CSV:
                     string csvFilePath = CSVHelper.ExportFile(ExportFilePath, _query.MongoDBConnectionInfo.GetExportFileName(),
                         _query.MongoDBConnectionInfo.CollectionName,
                         _query.MongoDBConnectionInfo.FileEncoding,

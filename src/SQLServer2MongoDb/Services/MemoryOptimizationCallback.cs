@@ -1,6 +1,6 @@
 using SQLServer2MongoDb.Database;
 using System;
-using static SQLServer2MongoDb.Database.QueryServiceInfomation;
+using static SQLServer2MongoDb.Services.QueryServiceInfomation;
 
 namespace SQLServer2MongoDb.Services
 {

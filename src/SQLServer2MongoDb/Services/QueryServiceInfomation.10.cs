@@ -494,7 +494,7 @@ namespace SQLServer2MongoDb.Services
             return rowData;
         }
 
-        private List<RowInfo> GroupSqlRowData(List<RowInfo> rowInfos, int limit, QueryServiceInfomation pquery, bool isChild, MappingColumnInfo pColumnInfo)
+        private List<RowInfo> GroupSqlRowData(List<RowInfo> rowInfos, int limit, QueryServiceInfomation pquery, bool isChild = false, MappingColumnInfo pColumnInfo = null)
         {
             string foreignColumn, foreignColumn2;
             GetReferencesOneToManyConvert(pquery._query, isChild, out foreignColumn, out foreignColumn2);

@@ -3,7 +3,6 @@ using MongoDB.Driver;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Constants;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;

@@ -5,17 +5,11 @@ using System.Windows.Controls;
 using MongoDB.Bson;
 using MySqlX.XDevAPI.Relational;
 using ObdeNix.Report;
-using ObdeNix.Report.Class.Classes;
-using ObdeNix.Report.Class.Classes.Report.Connectors;
-using ObdeNix.Report.Commons;
 using Newtonsoft.Json;
-using SQLServer2MongoDb.Common;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.LuaMongo;
-using SQLServer2MongoDb.LuaScriptModule;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.CSharpScriptEngine;
+using static SQLServer2MongoDb.Util.CSharpScriptEngine;
 using SQLServer2MongoDb.ViewModels;
 
 namespace SQLServer2MongoDb.Services

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ObdeNix.CrossSync.Models;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Enums;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
@@ -69,7 +68,7 @@ namespace SQLServer2MongoDb.Services
                 _syncDataFailed = false;
                 // For text and Excel folder sources, the runtime list of synced files can be
                 // cleared at the start of the run; the same clearing is repeated in finally.
-                if (_query.SQLConnectionInfo.ServerType == (int)SQLServerTypeEnum.Text || _query.SQLConnectionInfo.ServerType == (int)SQLServerTypeEnum.Excel)
+                if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
                 {
                     if (_query.SQLConnectionInfo.IsFolderSync)
                     {
@@ -87,7 +86,7 @@ namespace SQLServer2MongoDb.Services
                 _query.UpdateQueryStatusText("Check sync...", false, false);
 
                 var enableMemoryOptimization = _query.InsertAndUpdateInfo.EnableMemoryOptimization;
-                var isFastExport = _query.MongoDBConnectionInfo.FastExport && (_query.SQLConnectionInfo.ServerType == (int)SQLServerTypeEnum.MariaDB || _query.SQLConnectionInfo.ServerType == (int)SQLServerTypeEnum.MySQL);
+                var isFastExport = _query.MongoDBConnectionInfo.FastExport && (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle);
                 bool hasTriggerBeforeSyncing = false, hasTriggerAfterSyncing = false,
                     hasTriggerBeforeRunEachItem = false, hasTriggerAfter = false,
                     hasTriggerAfterFolderSyncEachFile = false;
@@ -174,10 +173,10 @@ namespace SQLServer2MongoDb.Services
 
                 // Text and Excel destinations always take the single-thread path, whatever
                 // SyncThread is set to.
-                bool hasSyncThread = _query.InsertAndUpdateInfo.SyncThread == 1 || _query.MongoDBConnectionInfo.ServerType == (int)MongoDBTypeEnum.Text || _query.MongoDBConnectionInfo.ServerType == (int)MongoDBTypeEnum.Excel;
-                // Batched saving is used only for Oracle destinations with NumDataSave greater
+                bool hasSyncThread = _query.InsertAndUpdateInfo.SyncThread == 1 || _query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.CSV || _query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.Excel;
+                // Batched saving is used only for MongoDB destinations with NumDataSave greater
                 // than 1.
-                var isSaveMultiple = _query.MongoDBConnectionInfo.ServerType == (int)MongoDBTypeEnum.Oracle && _query.InsertAndUpdateInfo.NumDataSave > 1;
+                var isSaveMultiple = _query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB && _query.InsertAndUpdateInfo.NumDataSave > 1;
                 // Runs at least once. For folder sync, each pass handles one file, and the loop
                 // exits through the break statements below.
                 do
@@ -367,10 +366,10 @@ namespace SQLServer2MongoDb.Services
                                 _destDataServer._mongoDbCollection.SaveMultiple(_saveRows, _query);
                                 insertSuccessCount += _saveRows.Count;
                                 _query.AddLog(LogItem.Success("Save success " + _saveRows.Count + " items"));
-                                // For Price queries, the last order value kept from the batch is
+                                // For Main queries, the last order value kept from the batch is
                                 // committed only after the batch is saved, and never in
                                 // multi-thread mode.
-                                if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Price && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !_destDataServer.IsMultiThread)
+                                if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !_destDataServer.IsMultiThread)
                                 {
                                     var tmp = _query.LastOrderValue;
                                     _query.LastOrderValue = _lastOrderMultipleValue;
@@ -644,7 +643,7 @@ namespace SQLServer2MongoDb.Services
                                     _destDataServer._mongoDbCollection.SaveMultiple(_saveRows, _query);
                                     insertSuccessCount += _saveRows.Count;
                                     _query.AddLog(LogItem.Success("Save success " + _saveRows.Count + " items"));
-                                    if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Price && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !_destDataServer.IsMultiThread)
+                                    if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !_destDataServer.IsMultiThread)
                                     {
                                         var tmp = _query.LastOrderValue;
                                         _query.LastOrderValue = _lastOrderMultipleValue;
@@ -964,7 +963,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     _destDataServer.ExportToFile(false);
                 }
-                if (_isRunning && !isFastExport && _destDataServer == null && (_query.MongoDBConnectionInfo.ServerType == (int)MongoDBTypeEnum.Text || _query.MongoDBConnectionInfo.ServerType == (int)MongoDBTypeEnum.Excel))
+                if (_isRunning && !isFastExport && _destDataServer == null && (_query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.CSV || _query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.Excel))
                 {
                     _destDataServer = new DestDataServer(_query);
                     _destDataServer.ExportToFile(true);
@@ -1076,7 +1075,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     ReleaseColumnDataObj();
                 }
-                if (_query.SQLConnectionInfo.ServerType == (int)SQLServerTypeEnum.Text || _query.SQLConnectionInfo.ServerType == (int)SQLServerTypeEnum.Excel)
+                if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
                 {
                     if (_query.SQLConnectionInfo.IsFolderSync)
                     {

@@ -5,9 +5,7 @@ using MongoDB.Driver.Core.Events;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Common;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Helper;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
@@ -29,22 +27,14 @@ using System.Data;
 using MySql.Data.MySqlClient;
 using Oracle.DataAccess.Client;
 using System.Net.Http;
-using SQLServer2MongoDb.ViewModels.Base;
 using System.Security.Policy;
-using ObdeNix.License;
 using System.Windows.Media.Animation;
 using System.Windows.Input;
-using ObdeNix.CrossSync.Trigger;
-using ObdeNix.CrossSync.Trigger.Services;
-using SQLServer2MongoDb.Forms.Main.Modal;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Reflection.Emit;
-using ObdeNix.Common.Utils;
 using System.Diagnostics.Eventing.Reader;
-using ObdeNix.Common.Exports;
 using ObdeNix.Common;
-using ObdeNix.Query;
 
 namespace SQLServer2MongoDb.Services
 {
@@ -893,9 +883,9 @@ namespace SQLServer2MongoDb.Services
             {
                 return;
             }
-            // Incremental sub-queries keep their own syncing state. Recursion also stops here, so
-            // their sub-queries are not flagged either.
-            if (subQuery.Query.QueryType == QueryTypeEnum.Incremental)
+            // Main queries used as sub-queries keep their own syncing state. Recursion also stops
+            // here, so their sub-queries are not flagged either.
+            if (subQuery.Query.QueryType == QueryTypeEnum.Main)
             {
                 return;
             }
@@ -1037,7 +1027,7 @@ namespace SQLServer2MongoDb.Services
             }
 
             // fix orderId
-            if (_query.Query.QueryType == QueryTypeEnum.Incremental && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
+            if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
             {
                 // LastOrderValue moves forward with every exported row. FixLastOrderDateValue
                 // receives the value from before this row.
@@ -1106,7 +1096,7 @@ namespace SQLServer2MongoDb.Services
             }
 
             // fix orderId
-            if (_query.Query.QueryType == QueryTypeEnum.Incremental && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
+            if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
             {
                 var oldLastOrderValue = _query.LastOrderValue;
                 _query.LastOrderValue = sqlDataRow.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);

@@ -58,10 +58,10 @@ namespace SQLServer2MongoDb.Services
                         _query.AddLog(LogItem.Success(string.Format("Save successfully, {0} = {1}", keyField, keyValue)));
                     }
                 }
-                // The last order value is only advanced in single-threaded schedule runs that have
+                // The last order value is only advanced in single-threaded Main query runs that have
                 // an order column. With several threads, rows finish out of order, so the last row
                 // saved is not necessarily the highest value.
-                if (_query.Query.QueryType == (int)QueryTypeEnum.Schedule && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+                if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
                 {
                     object lastOrderValue = _query.LastOrderValue;
                     _query.LastOrderValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
@@ -187,7 +187,7 @@ namespace SQLServer2MongoDb.Services
                 }
 
                 //save order value
-                if (_query.Query.QueryType == (int)QueryTypeEnum.Schedule && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+                if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
                 {
                     object lastOrderValue = _query.LastOrderValue;
                     _query.LastOrderValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
@@ -231,9 +231,9 @@ namespace SQLServer2MongoDb.Services
                     throw new Exception(string.Format("SaveToMongo: row id = {0}, error = {1}", _query.InsertAndUpdateInfo.IsNoneOrderColumn ? "" :
                         row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName), row.ErrorMsg));
                 }
-                // In a scheduled run with no update fields, there is nothing to match, so the key
+                // In a Main query run with no update fields, there is nothing to match, so the key
                 // lookup is skipped and every row becomes an insert.
-                if (_query.Query.QueryType == (int)QueryTypeEnum.Schedule && !row.HasUpdateField)
+                if (_query.Query.QueryType == QueryTypeEnum.Main && !row.HasUpdateField)
                 {
 
                     if (destDataServer.IsMultiThread)
@@ -280,7 +280,7 @@ namespace SQLServer2MongoDb.Services
                         // order value is still recorded below.
                         _saveBatchs.Add(Data);
                     }
-                    if (_query.Query.QueryType == (int)QueryTypeEnum.Schedule && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+                    if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
                     {
                         // Only the pending value is remembered here. The schedule's LastOrderValue
                         // moves forward only when the batch is actually written, so an unwritten
@@ -317,7 +317,7 @@ namespace SQLServer2MongoDb.Services
                         _saveRows = new List<UpdateOneModel<BsonDocument>>();
                     }
                     _saveRows.Add(destDataServer._mongoDbCollection.CreateUpdateOnModel(row, queryParms, QueryV));
-                    if (_query.Query.QueryType == (int)QueryTypeEnum.Schedule && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+                    if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
                     {
                         _lastOrderMultipleValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
                     }
@@ -326,7 +326,7 @@ namespace SQLServer2MongoDb.Services
                         // The order value is advanced before SaveMultiple runs. If that write
                         // throws, the stored order value has already moved past rows that were not
                         // saved.
-                        if (_lastOrderMultipleValue != null && _query.Query.QueryType == (int)QueryTypeEnum.Schedule && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+                        if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
                         {
                             object lastOrderValue = _query.LastOrderValue;
                             _query.LastOrderValue = _lastOrderMultipleValue;
@@ -365,7 +365,7 @@ namespace SQLServer2MongoDb.Services
         /// </summary>
         private void SaveToMultiDataToMongo(DestDataServer destDataServer)
         {
-            if (_lastOrderMultipleValue != null && _query.Query.QueryType == (int)QueryTypeEnum.Schedule && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+            if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
             {
                 object lastOrderValue = _query.LastOrderValue;
                 _query.LastOrderValue = _lastOrderMultipleValue;
@@ -382,7 +382,7 @@ namespace SQLServer2MongoDb.Services
         /// </summary>
         private void SaveToMultiDataToMongoSync(DestDataServer destDataServer)
         {
-            if (_lastOrderMultipleValue != null && _query.Query.QueryType == (int)QueryTypeEnum.Schedule && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+            if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
             {
                 object lastOrderValue = _query.LastOrderValue;
                 _query.LastOrderValue = _lastOrderMultipleValue;
@@ -478,7 +478,7 @@ namespace SQLServer2MongoDb.Services
                 }
 
                 //save order value
-                if (_query.Query.QueryType == (int)QueryTypeEnum.Schedule && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+                if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
                 {
                     object lastOrderValue = _query.LastOrderValue;
                     _query.LastOrderValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
@@ -585,7 +585,7 @@ namespace SQLServer2MongoDb.Services
                 }
 
                 //save order value
-                if (_query.Query.QueryType == (int)QueryTypeEnum.Schedule && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+                if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
                 {
                     object lastOrderValue = _query.LastOrderValue;
                     _query.LastOrderValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
@@ -736,9 +736,9 @@ namespace SQLServer2MongoDb.Services
         BsonDocument FindMongoDataByKey(RowInfo sqlDataRow, MongoDbCollection dbCollection, out bool keyIsNullOrEmpty)
         {
             keyIsNullOrEmpty = false;
-            // In a scheduled run with no update fields, every row is an insert, so no lookup is
+            // In a Main query run with no update fields, every row is an insert, so no lookup is
             // done.
-            if (_query.Query.QueryType == (int)QueryTypeEnum.Schedule && !sqlDataRow.HasUpdateField)
+            if (_query.Query.QueryType == QueryTypeEnum.Main && !sqlDataRow.HasUpdateField)
             {
                 return null;
             }

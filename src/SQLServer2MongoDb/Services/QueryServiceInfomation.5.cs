@@ -4,13 +4,10 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Constants;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Modules.ConfigurationWindow;
 using SQLServer2MongoDb.Services;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.ProgressingWindow;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -41,7 +38,7 @@ namespace SQLServer2MongoDb.Services
 
 			// A pure insert with no field to update needs no lookup. The flag stays false, so the
 			// caller sees an ordinary "not found".
-			if (_query.Query.QueryType == QueryType.Insert
+			if (_query.Query.QueryType == QueryTypeEnum.Main
 					&& !sqlDataRow.HasUpdateField)
 			{
 				return null;
@@ -205,7 +202,7 @@ namespace SQLServer2MongoDb.Services
 		{
 			keyIsNullOrEmpty = false;
 
-			if (_query.Query.QueryType == QueryType.Insert
+			if (_query.Query.QueryType == QueryTypeEnum.Main
 					&& !sqlDataRow.HasUpdateField)
 			{
 				return null;
@@ -816,7 +813,7 @@ namespace SQLServer2MongoDb.Services
 			var result = CSharpScriptEngine.ExcuteInValidFun(this._mongoDbCollection != null ? this._mongoDbCollection
 			: this._destDataServer != null ? this._destDataServer._srcMongoDbConnection : null, this._extParam, _query, mappingColInfo, columnData.MongoDataValue, sqlDataRow.SQLServerRowData, null, this);
 
-			return result;
+			return (bool)result;
 		}
 	}  
 }

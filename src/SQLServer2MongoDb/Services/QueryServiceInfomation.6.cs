@@ -443,13 +443,13 @@ namespace SQLServer2MongoDb.Services
             string connectionString = null;
             switch (_query.MongoDBConnectionInfo.ServerType)
             {
-                case (int)ServerTypeEnum.MONGODB:
+                case (int)ServerTypeEnum.MongoDB:
                     connectionString = MongoDbHelper.GetMongoConnectionString(_query.MongoDBConnectionInfo);
                     break;
-                case (int)ServerTypeEnum.MSSQL:
+                case (int)ServerTypeEnum.SQLServer:
                     connectionString = SQLServerHelper.GetSqlConnectionString(_query.MongoDBConnectionInfo);
                     break;
-                case (int)ServerTypeEnum.MYSQL:
+                case (int)ServerTypeEnum.MySQL:
                     connectionString = MySQLHelper.GetSqlConnectionString(_query.MongoDBConnectionInfo);
                     break;
             }
@@ -482,25 +482,25 @@ namespace SQLServer2MongoDb.Services
         void GetSrcConnectionString()
         {
             string connectionString = null;
-            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MSSQL)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
             {
                 connectionString = SQLServerHelper.GetSqlConnectionString(_query.SQLConnectionInfo);
             }
             else
             {
-                if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MYSQL)
+                if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
                 {
                     connectionString = MySQLHelper.GetSqlConnectionString(_query.SQLConnectionInfo);
                 }
                 else
                 {
-                    if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.ORACLE)
+                    if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
                     {
                         connectionString = OracleServerHelper.GetConnectionString(_query.SQLConnectionInfo);
                     }
                     else
                     {
-                        if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MONGODB)
+                        if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
                         {
                             connectionString = MongoDbHelper.GetMongoConnectionString(_query.SQLConnectionInfo);
                         }

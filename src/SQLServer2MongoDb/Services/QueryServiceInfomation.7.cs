@@ -2,7 +2,7 @@ using ObdeNix.CrossSync.Models;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.CSharpScriptEngine;
+using static SQLServer2MongoDb.Util.CSharpScriptEngine;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -21,52 +21,52 @@ namespace SQLServer2MongoDb.Services
                 _extParam = new ExtParam();
             }
 
-            if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.SQLServer)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
             {
                 if (_extParam.SrcConnection == null)
                     _extParam.SrcConnection = SQLServerHelper.GetSqlConnectionString(_query.SQLConnectionInfo);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.MySQLServer)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
             {
                 if (_extParam.SrcConnection == null)
                     _extParam.SrcConnection = MySQLHelper.GetSqlConnectionString(_query.SQLConnectionInfo);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.OracleServer)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 if (_extParam.SrcConnection == null)
                     _extParam.SrcConnection = OracleServerHelper.GetConnectionString(_query.SQLConnectionInfo);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.MongoDBServer)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
             {
                 if (_extParam.SrcConnection == null)
                     _extParam.SrcConnection = MongoDbHelper.GetMongoConnectionString(_query.SQLConnectionInfo);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.RestAPI)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 if (_extParam.SrcConnection == null)
                     _extParam.SrcConnection = (customFilter != null && !string.IsNullOrWhiteSpace(customFilter.CustomQuery)) ? customFilter.CustomQuery : ((customFilter != null && !string.IsNullOrWhiteSpace(customFilter.ApiUrl)) ? customFilter.ApiUrl : _query.SQLConnectionInfo.GetFormatOrderValue(_query, _query.SQLConnectionInfo.ServerName, true));
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.ExcelFile || _query.SQLConnectionInfo.ServerType == (int)ConnectionType.CSVFile)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 _extParam.SrcConnection = _syncingFilePath;
             }
 
-            if (_query.MongoDBConnectionInfo.ServerType == (int)ConnectionType.SQLServer)
+            if (_query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
             {
                 if (_extParam.DestConnection == null)
                     _extParam.DestConnection = SQLServerHelper.GetSqlConnectionString(_query.MongoDBConnectionInfo);
             }
-            else if (_query.MongoDBConnectionInfo.ServerType == (int)ConnectionType.MySQLServer)
+            else if (_query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
             {
                 if (_extParam.DestConnection == null)
                     _extParam.DestConnection = MySQLHelper.GetSqlConnectionString(_query.MongoDBConnectionInfo);
             }
-            else if (_query.MongoDBConnectionInfo.ServerType == (int)ConnectionType.MongoDBServer)
+            else if (_query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
             {
                 if (_extParam.DestConnection == null)
                     _extParam.DestConnection = MongoDbHelper.GetMongoConnectionString(_query.MongoDBConnectionInfo);
             }
-            else if (_query.MongoDBConnectionInfo.ServerType == (int)ConnectionType.RestAPI)
+            else if (_query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 if (_extParam.DestConnection == null)
                 {
@@ -77,7 +77,7 @@ namespace SQLServer2MongoDb.Services
                     }
                 }
             }
-            else if (_query.MongoDBConnectionInfo.ServerType == (int)ConnectionType.ExcelFile || _query.MongoDBConnectionInfo.ServerType == (int)ConnectionType.CSVFile)
+            else if (_query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.Excel || _query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 if (_extParam.DestConnection == null)
                 {
@@ -167,11 +167,11 @@ namespace SQLServer2MongoDb.Services
 
         private List<RowInfo> FastExport(CustomQueryFilter customQueryFilter)
         {
-            if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.MongoDBServer)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
             {
                 FastExportMongoDB(customQueryFilter);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.OracleServer)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 FastExportOracle(customQueryFilter);
             }
@@ -745,19 +745,19 @@ namespace SQLServer2MongoDb.Services
                 }
                 return new List<RowInfo>();
             }
-            if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.ExcelFile)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
             {
                 return ReadExcelFileData(this, customFilter, callback, false);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.CSVFile)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 return ReadCSVFileData(this, customFilter, callback, false, true);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.RestAPI)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 return GetAPIData(customFilter, callback);
             }
-            else if (_query.SQLConnectionInfo.ServerType == (int)ConnectionType.MongoDBServer)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
             {
                 return GetMongoDbDataNotYetSync(customFilter, callback);
             }

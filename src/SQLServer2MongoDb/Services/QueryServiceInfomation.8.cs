@@ -18,14 +18,11 @@ using WfBinding = System.Windows.Data.Binding;
 using System.Windows.Controls.Primitives;
 using SQLServer2MongoDb.ViewModels;
 using ObdeNix.CrossSync.Models;
-using SQLServer2MongoDb.Config;
 using SQLServer2MongoDb.Database;
 using System.Windows;
 using SQLServer2MongoDb.Services;
-using SQLServer2MongoDb.Dtos;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Language;
 
 namespace SQLServer2MongoDb.Services
 {
@@ -207,7 +204,7 @@ namespace SQLServer2MongoDb.Services
                     ReleaseColumnDataObj();
                 }
                 _columnDataManager = new ColumnDataManager(_query.MappingInfo, selectColumnNames);
-                if (_query.SQLConnectionInfo.ServerType == SQLConnectionInfo.SqlServerType.MicrosoftSQLServer)
+                if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
                 {
                     rowInfos = SQLServerHelper.GetData(this, _query.SQLConnectionInfo, cmd, callback, (SqlDataReader reader, int rowIndex) =>
                     {
@@ -215,7 +212,7 @@ namespace SQLServer2MongoDb.Services
                     },
                     limitLine, parameters);
                 }
-                else if (_query.SQLConnectionInfo.ServerType == SQLConnectionInfo.SqlServerType.MySQL)
+                else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
                 {
                     rowInfos = MySQLHelper.GetData(this, _query.SQLConnectionInfo, cmd, callback, (MySqlDataReader reader, int rowIndex) =>
                     {
@@ -223,7 +220,7 @@ namespace SQLServer2MongoDb.Services
                     },
                     limitLine, parameters);
                 }
-                else if (_query.SQLConnectionInfo.ServerType == SQLConnectionInfo.SqlServerType.Oracle)
+                else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
                 {
                     rowInfos = OracleServerHelper.GetData(this, _query.SQLConnectionInfo, cmd, callback, (OracleDataReader reader, int rowIndex) =>
                     {

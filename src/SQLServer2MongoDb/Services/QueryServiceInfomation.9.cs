@@ -1,16 +1,9 @@
 using Newtonsoft.Json;
-using ObdeNix.CrossSync.Args;
-using ObdeNix.CrossSync.Context;
 using ObdeNix.CrossSync.Models;
-using ObdeNix.EnvironmentAgent.Common.Models;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Dialog;
-using SQLServer2MongoDb.Dialog.Model;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Trigger;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
-using SUh.Database;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -351,7 +344,7 @@ namespace SQLServer2MongoDb.Services
             Dictionary<int, int> totalBytes = null;
             // Per-column byte widths are collected only for fixed-width files. Otherwise null is
             // passed on.
-            if (_query.SQLConnectionInfo.Delimiter == EDelimiter.FixedWidth)
+            if (_query.SQLConnectionInfo.Delimiter == (int)Base.Enum.CSVRowDelimiterEnum.FixedLengthCharacter)
             {
                 totalBytes = new Dictionary<int, int>();
             }

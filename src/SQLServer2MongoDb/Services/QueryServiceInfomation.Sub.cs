@@ -6,7 +6,6 @@ using System.Linq;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Ftp;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
@@ -412,8 +411,8 @@ namespace SQLServer2MongoDb.Services
                                     {
                                         // Oracle and MySQL sources compare values as strings;
                                         // other sources compare them as objects.
-                                        if (this._query.SQLConnectionInfo.ServerType == (int)DbServerTypeEnum.Oracle ||
-                                            this._query.SQLConnectionInfo.ServerType == (int)DbServerTypeEnum.MySQL)
+                                        if (this._query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle ||
+                                            this._query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
                                         {
                                             if (this._query.Query.DataIntegrity.EnableDebug)
                                             {
@@ -483,7 +482,7 @@ namespace SQLServer2MongoDb.Services
         {
             switch (this._query.MongoDBConnectionInfo.ServerType)
             {
-                case (int)DbServerTypeEnum.MongoDB:
+                case (int)ServerTypeEnum.MongoDB:
                     if (this._query.Query.DataIntegrity.AddFieldToCollection)
                     {
                         var d = new MongoDB.Bson.BsonDocument();
@@ -518,7 +517,7 @@ namespace SQLServer2MongoDb.Services
                         }
                     }
                     break;
-                case (int)DbServerTypeEnum.MSSQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     if (this._query.Query.DataIntegrity.AddFieldToCollection)
                     {
                         // The table and column names are formatted into the statement text; only
@@ -560,7 +559,7 @@ namespace SQLServer2MongoDb.Services
                         }
                     }
                     break;
-                case (int)DbServerTypeEnum.MySQL:
+                case (int)ServerTypeEnum.MySQL:
                     if (this._query.Query.DataIntegrity.AddFieldToCollection)
                     {
                         // The same flag update for MySQL, with backtick-quoted names.

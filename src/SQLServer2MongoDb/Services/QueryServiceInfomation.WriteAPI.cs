@@ -494,8 +494,8 @@ namespace SQLServer2MongoDb.Services
             switch (_query.SQLConnectionInfo.ServerType)
             {
                 case (int)ServerTypeEnum.SQLServer:
-                case (int)ServerTypeEnum.MYSQL:
-                case (int)ServerTypeEnum.OracleDB:
+                case (int)ServerTypeEnum.MySQL:
+                case (int)ServerTypeEnum.Oracle:
                     {
                         string queryText = "";
                         var rowInfo = GetCFromAllSQLData(0, parentQuery, columnInfo, allSqlData, ref queryText);
@@ -508,7 +508,7 @@ namespace SQLServer2MongoDb.Services
                         }
                         return rowInfo;
                     }
-                case (int)ServerTypeEnum.Api:
+                case (int)ServerTypeEnum.API:
                     {
                         string queryText = "";
                         var rowInfo = GetCFromAllSQLData(0, parentQuery, columnInfo, allSqlData, ref queryText);
@@ -618,10 +618,10 @@ namespace SQLServer2MongoDb.Services
         {
             // Picks the loader by source type, and any other type throws.
             if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer
-                || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MYSQL
-                || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.OracleDB)
+                || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL
+                || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
                 return LoadAllSubQuerySQLData(columnInfo, runSubQuerySessionId, parentQuery);
-            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Api)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
                 return LoadAllSubQueryApiData(columnInfo, runSubQuerySessionId, parentQuery);
             else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
                 return LoadAllSubQueryMongoData(columnInfo, runSubQuerySessionId, parentQuery);
@@ -644,7 +644,7 @@ namespace SQLServer2MongoDb.Services
             // Sources synced from a folder are rejected for CSV sub-queries.
             if (_query.SQLConnectionInfo.IsFolderSync)
                 throw new Exception("Sub query CSV not support sync from folder");
-            var rowInfos = ReadCSVFileData(parentQuery);
+            var rowInfos = ReadCSVFileData(parentQuery, null, null);
             // No rows returns null and leaves the stored session id unchanged.
             if (rowInfos == null || rowInfos.Count == 0)
                 return null;

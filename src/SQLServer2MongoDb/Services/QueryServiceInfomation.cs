@@ -5,18 +5,11 @@ using ObdeNix.Common;
 using ObdeNix.CrossSync.Models;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Enums;
-using SQLServer2MongoDb.Helpers;
-using SQLServer2MongoDb.Logger;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.CSharpScriptEngine;
-using SQLServer2MongoDb.Util.ExcelReader;
-using SQLServer2MongoDb.Util.ExcelReader.Internal;
-using SQLServer2MongoDb.Util.PluginAction;
+using static SQLServer2MongoDb.Util.CSharpScriptEngine;
 using SQLServer2MongoDb.ViewModels;
-using SQLTo.NETCoreTask.DataAccessLayer.Database.Common;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -64,7 +57,7 @@ namespace SQLServer2MongoDb.Services
         private HashSet<string> _syncedFiles = new HashSet<string>();
         private string _currentSyncingFilePath = string.Empty;
 
-        private DestDataServer _destDataServer = new DestDataServer();
+        private DestDataServer _destDataServer;
         public MongoDbCollection _mongoDbCollection = null;
 
         private ExecTriggerData _triggerData = null;
@@ -148,7 +141,7 @@ namespace SQLServer2MongoDb.Services
 
         public void AutoRun(bool update, bool runOnStart = false)
         {
-            if (_query.Query.QueryType != Enums.QueryType.Root)
+            if (_query.Query.QueryType != Base.Enum.QueryTypeEnum.Main)
             {
                 return;
             }

@@ -1,9 +1,8 @@
 using Microsoft.CSharp;
 using MongoDB.Driver;
 using ObdeNix.CrossSync.Base;
-using ObdeNix.CrossSync.Models.TriggerModel;
+using static ObdeNix.CrossSync.Models.TriggerModel;
 using ObdeNix.Report.Services;
-using ObdeNix.XLog4Net;
 using System;
 using System.Collections.Generic;
 using System.CodeDom.Compiler;

@@ -237,7 +237,7 @@ namespace SQLServer2MongoDb.ViewModels {
             OnPropertyChanged(nameof(IsHorizontalLayout));
             if (QueryTabs != null) {
                 foreach (QueryViewModel query in QueryTabs) {
-                    if(query.Query.QueryType == QueryTypeEnum.MainQuery || !SubQueryHasUse(query.Query.Id)) {
+                    if(query.Query.QueryType == QueryTypeEnum.Main || !SubQueryHasUse(query.Query.Id)) {
                         if (GroupSetting.Instance.Setting.IsVerticalTabItem) {
                             query.VisibleTabItem = Visibility.Collapsed;
                         } else {
@@ -421,10 +421,10 @@ namespace SQLServer2MongoDb.ViewModels {
             var selectedTab = SelectedQueryTabIndex;
             DisplayQueryTabs.Clear();
             foreach (var query in _queryTabs) {
-                if (query.Query.QueryType == QueryTypeEnum.MainQuery || !SubQueryHasUse(query.Query.Id)) {
+                if (query.Query.QueryType == QueryTypeEnum.Main || !SubQueryHasUse(query.Query.Id)) {
                     // Main queries load their subquery tabs from the full list, including
                     // subqueries hidden from the display.
-                    if(query.Query.QueryType == QueryTypeEnum.MainQuery) {
+                    if(query.Query.QueryType == QueryTypeEnum.Main) {
                         query.LoadAllSubQueryTabs(_queryTabs);
                     }
                     if (GroupSetting.Instance.Setting.IsVerticalTabItem) {
@@ -462,7 +462,7 @@ namespace SQLServer2MongoDb.ViewModels {
         public List<ComboboxItem<Guid>> GetAllMainQuery() {
             List<ComboboxItem<Guid>> res = new List<ComboboxItem<Guid>>();
             foreach (var query in _queryTabs) {
-                if (query.Query.QueryType == QueryTypeEnum.MainQuery) {
+                if (query.Query.QueryType == QueryTypeEnum.Main) {
                     res.Add(ComboboxItem<Guid>.Make(query.Query.Id, query.Query.DisplayName));
                 }
             }

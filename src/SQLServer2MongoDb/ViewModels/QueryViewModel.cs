@@ -7,7 +7,6 @@ using ObdeNix.Report.Models;
 using ObdeNix.Report.ViewModels;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Interfaces;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Services;
 using SQLServer2MongoDb.Settings;
@@ -543,7 +542,7 @@ namespace SQLServer2MongoDb.ViewModels
         [JsonIgnore]
         public bool IsVisibleResetButton { get => Query.IsMainQuery && !InsertAndUpdateInfo.IsNoneOrderColumn; set { } }
         [JsonIgnore]
-        public bool IsVisibleDataIntegrity { get => Query.IsMainQuery && (MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.SQL || MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDb || MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL || MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle); set { } }
+        public bool IsVisibleDataIntegrity { get => Query.IsMainQuery && (MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer || MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB || MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL || MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle); set { } }
 
         public void Close()
         {
@@ -1505,7 +1504,7 @@ System.IO.Path.Combine(_lastLogDir, ObdeNix.Common.Helpers.StringHelper.RemoveSp
 
         private bool CheckVisibleFastExport()
         {
-            return this.SQLConnectionInfo != null && (this.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDb || this.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle);
+            return this.SQLConnectionInfo != null && (this.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB || this.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle);
         }
 
 

@@ -1,15 +1,12 @@
 using Newtonsoft.Json;
 using ObdeNix.CrossSync.Base;
-using ObdeNix.CrossSync.Core.Settings;
 using ObdeNix.CrossSync.Models;
 using ObdeNix.CrossSync.Windows;
 using ObdeNix.Report.Models;
 using ObdeNix.Report.Services;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Interfaces;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Report.WebServer;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.WebServer;
@@ -327,38 +324,38 @@ namespace SQLServer2MongoDb.ViewModels
         {
             switch (sqlConnection.ServerType)
             {
-                case DBType.ExcelFile:
+                case (int)ServerTypeEnum.API:
                     if (string.IsNullOrEmpty(sqlConnection.ServerName))
                     {
                         return null;
                     }
                     return "Address: " + sqlConnection.ServerName;
-                case DBType.SQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     if (string.IsNullOrEmpty(sqlConnection.ServerName) || string.IsNullOrEmpty(sqlConnection.DatabaseName))
                     {
                         return null;
                     }
                     return "SQL Server: " + sqlConnection.ServerName + " - Database Name: " + sqlConnection.DatabaseName;
-                case DBType.MySQL:
+                case (int)ServerTypeEnum.MySQL:
                     if (string.IsNullOrEmpty(sqlConnection.ServerName) || string.IsNullOrEmpty(sqlConnection.DatabaseName))
                     {
                         return null;
                     }
                     return "My SQL: " + sqlConnection.ServerName + " - Database Name: " + sqlConnection.DatabaseName;
-                case DBType.Oracle:
+                case (int)ServerTypeEnum.Oracle:
                     if (string.IsNullOrEmpty(sqlConnection.ServerName) || string.IsNullOrEmpty(sqlConnection.DatabaseName) || string.IsNullOrEmpty(sqlConnection.ServiceName))
                     {
                         return null;
                     }
                     return "Oracle Server: " + sqlConnection.ServerName + " - Database Name: " + sqlConnection.DatabaseName + " - Service Name: " + sqlConnection.ServiceName;
-                case DBType.MongoDB:
+                case (int)ServerTypeEnum.MongoDB:
                     if (string.IsNullOrEmpty(sqlConnection.ServerName) || string.IsNullOrEmpty(sqlConnection.DatabaseName))
                     {
                         return null;
                     }
                     return "MongoDB Server: " + sqlConnection.ServerName + " - Collection Name: " + sqlConnection.DatabaseName;
-                case DBType.CSV:
-                case DBType.Excel:
+                case (int)ServerTypeEnum.CSV:
+                case (int)ServerTypeEnum.Excel:
                     if (string.IsNullOrEmpty(sqlConnection.DatabaseName))
                     {
                         return null;
@@ -371,13 +368,13 @@ namespace SQLServer2MongoDb.ViewModels
         {
             switch (sqlConnection.ServerType)
             {
-                case DBType.SQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     if (string.IsNullOrEmpty(sqlConnection.ConnectionString) || string.IsNullOrEmpty(sqlConnection.DatabaseName))
                     {
                         return null;
                     }
                     return "SQL Server: " + sqlConnection.ConnectionString + " - Database Name: " + sqlConnection.DatabaseName;
-                case DBType.MongoDB:
+                case (int)ServerTypeEnum.MongoDB:
                     if (string.IsNullOrEmpty(sqlConnection.ConnectionString) || string.IsNullOrEmpty(sqlConnection.DatabaseName))
                     {
                         return null;
@@ -791,6 +788,7 @@ namespace SQLServer2MongoDb.ViewModels
                             if (isEditCode)
                             {
                                 CSharpScriptEngine2.ResetAll();
+                                CSharpScriptEngine.ResetAll();
                             }
                         }
                     }

@@ -7,7 +7,7 @@ using FastReport.Export.PdfSimple;
 
 namespace ObdeNix.Report.Helpers
 {
-    public class FastReportHelper
+    public static class FastReportHelper
     {
         /// <summary>
         /// Connection element names that are rewritten to CsvDataConnection before the template is
@@ -179,11 +179,38 @@ namespace ObdeNix.Report.Helpers
         }
 
         /// <summary>
-        /// Maps a short type name to a Type; unknown names fall back to String, e.g. "Foo" gives
-        /// String while "Uri" resolves through System.Uri.
+        /// Reads the table data sources of a template, with their columns, from the cached copy
+        /// named by id. A source or column is named by its alias, which report expressions use.
         /// </summary>
-        public static Type GetTypeFromName(string name)
+        public static List<TableDataSource> GetDataSources(string template, Guid id)
         {
+            var doc = new XmlDocument();
+            doc.Load(GetTempFilePath(template, id));
+            var res = new List<TableDataSource>();
+            foreach (XmlElement table in doc.SelectNodes("/Report/Dictionary//TableDataSource"))
+            {
+                var ds = new TableDataSource { Name = GetAliasOrName(table), Columns = new List<TableDataColumn>() };
+                foreach (XmlElement column in table.SelectNodes("Column"))
+                    ds.Columns.Add(new TableDataColumn { Name = GetAliasOrName(column), Type = column.GetAttribute("DataType") });
+                res.Add(ds);
+            }
+            return res;
+        }
+
+        private static string GetAliasOrName(XmlElement element)
+        {
+            var alias = element.GetAttribute("Alias");
+            return alias != "" ? alias : element.GetAttribute("Name");
+        }
+
+        /// <summary>
+        /// Maps a type name, short or full as a template gives it ("Int32", "System.Int32"), to a
+        /// Type; unknown names fall back to String, e.g. "Foo" gives String while "Uri" resolves
+        /// through System.Uri.
+        /// </summary>
+        public static Type GetTypeFromName(this string name)
+        {
+            if (name != null && name.StartsWith("System.")) name = name.Substring(7);
             switch (name)
             {
                 case "String": return typeof(System.String);

@@ -1,4 +1,3 @@
-using FastReport;
 using MongoDB.Bson;
 using ObdeNix.Report.Helpers;
 using ObdeNix.Report.ViewModels;
@@ -9,10 +8,10 @@ using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Services;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.CSharpScriptEngine;
+using static SQLServer2MongoDb.Util.CSharpScriptEngine;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.WebServer;
-using SQLServer2MongoDb.WebServer.Route;
+using static SQLServer2MongoDb.WebServer.Route;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -150,15 +149,15 @@ namespace ObdeNix.Report.Services
         {
             try
             {
-                if (dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.MongoDB)
+                if (dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
                     return LoadMongoData(report, dataSource, requestData, ref myDb);
-                if (dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.MySQL || dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.Oracle || dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.SQLServer)
+                if (dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL || dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle || dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
                     return LoadSqlOracleMySqlData(report, dataSource, requestData, ref myDb);
-                if (dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.CSVFile)
+                if (dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
                     return LoadCSVData(report, dataSource, requestData, ref myDb);
-                if (dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.ExcelFile)
+                if (dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
                     return LoadExcelData(report, dataSource, requestData, ref myDb);
-                if (dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.API)
+                if (dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
                     return LoadAPIData(report, dataSource, requestData, ref myDb);
 
             }
@@ -427,19 +426,19 @@ namespace ObdeNix.Report.Services
             };
 
             List<RowInfo> list = null;
-            if (dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.SQLServer)
+            if (dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
                 list = SQLServerHelper.GetData(null,
                         dataSource.SQLConnectionInfo, query,
                         null,
                         (reader, rowIndex) => RowInfoHelper.Create(reader, dataSource.MappingInfo, rowIndex, columnDataManager),
                         limitData, parameters);
-            else if (dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.MySQL)
+            else if (dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
                 list = MySQLHelper.GetData(null,
                     dataSource.SQLConnectionInfo, query,
                     null,
                     (reader, rowIndex) => RowInfoHelper.Create(reader, dataSource.MappingInfo, rowIndex, columnDataManager),
                     limitData, parameters);
-            else if (dataSource.SQLConnectionInfo.ServerType == (int)DBServerTypeEnumModel.Oracle)
+            else if (dataSource.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
                 list = OracleServerHelper.GetData(null,
                     dataSource.SQLConnectionInfo, query,
                     null,
@@ -453,7 +452,7 @@ namespace ObdeNix.Report.Services
 
         private static List<RowInfo> LoadMongoData(QueryViewModel report, ReportTableDataSource dataSource, Dictionary<string, RequestDataContent> requestData, ref MyDb myDb)
         {
-            var lastCustomWhereQuery = FormatCustomQueryFilter(dataSource.SQLConnectionInfo.CustomWhereQuery, (int)DBServerTypeEnumModel.MongoDB, GetQueryVar(report.Query.Id), requestData);
+            var lastCustomWhereQuery = FormatCustomQueryFilter(dataSource.SQLConnectionInfo.CustomWhereQuery, (int)ServerTypeEnum.MongoDB, GetQueryVar(report.Query.Id), requestData);
             if (lastCustomWhereQuery.Length > 0)
             {
                 report.AddLog(LogItem.Info("Execute command: " + lastCustomWhereQuery));
@@ -1123,7 +1122,7 @@ namespace ObdeNix.Report.Services
                         query = query.Replace("[" + core.Key + "]", val);
                     }
                 }
-            if (serverType == (int)DBServerTypeEnumModel.MongoDB && query.Trim().StartsWith("{"))
+            if (serverType == (int)ServerTypeEnum.MongoDB && query.Trim().StartsWith("{"))
                 return query;
             if (query.Contains("return ") || query.Contains("throw new "))
             {

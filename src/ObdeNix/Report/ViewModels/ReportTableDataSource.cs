@@ -3,7 +3,6 @@ using ObdeNix.Report.Helpers;
 using ObdeNix.Report.Views.Report;
 using SQLServer2MongoDb;
 using SQLServer2MongoDb.Base;
-using SQLServer2MongoDb.Interfaces;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.Windows;
@@ -231,8 +230,8 @@ namespace ObdeNix.Report.ViewModels
         /// </summary>
         private bool CheckVisibleFastExport()
         {
-            return SQLConnectionInfo != null && (SQLConnectionInfo.ServerType == (int)Enums.ServerTypes.MySQL ||
-                SQLConnectionInfo.ServerType == (int)Enums.ServerTypes.Excel);
+            return SQLConnectionInfo != null && (SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL ||
+                SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel);
         }
 
         /// <summary>
@@ -286,9 +285,9 @@ namespace ObdeNix.Report.ViewModels
         {
             // SQL Server, MongoDb and Excel sources need a server name. Their file, CSV and API
             // settings are then reset to fixed values, so earlier values are not kept.
-            if (SQLConnectionInfo.ServerType == (int)Enums.ServerTypes.SQLServer ||
-                SQLConnectionInfo.ServerType == (int)Enums.ServerTypes.MongoDb ||
-                SQLConnectionInfo.ServerType == (int)Enums.ServerTypes.Excel)
+            if (SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer ||
+                SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB ||
+                SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
             {
                 if (string.IsNullOrEmpty(this.SQLConnectionInfo.ServerName))
                 {
@@ -298,7 +297,7 @@ namespace ObdeNix.Report.ViewModels
                 SQLConnectionInfo.IsFolderSync = false;
                 SQLConnectionInfo.SortFileBy = (int)Enums.SortType.LastModified;
                 SQLConnectionInfo.FileEncoding = (int)Enums.FileEncodingType.UTF8;
-                SQLConnectionInfo.Delimiter = (int)Enums.CSVSeparator.Comma;
+                SQLConnectionInfo.Delimiter = (int)SQLServer2MongoDb.Base.Enum.CSVRowDelimiterEnum.Comma;
                 // -1 means no start row, end row or column count is set.
                 SQLConnectionInfo.StartRowIndex = -1;
                 SQLConnectionInfo.EndRowIndex = -1;
@@ -312,7 +311,7 @@ namespace ObdeNix.Report.ViewModels
                 SQLConnectionInfo.ApiPasswordField = "password";
                 SQLConnectionInfo.CustomApiHeaderList = null;
             }
-            else if (SQLConnectionInfo.ServerType != (int)Enums.ServerTypes.API)
+            else if (SQLConnectionInfo.ServerType != (int)ServerTypeEnum.API)
             {
                 if (string.IsNullOrEmpty(this.SQLConnectionInfo.DatabaseName))
                 {
