@@ -2,7 +2,6 @@ using ObdeNix.CrossSync.Models;
 using ObdeNix.Report.Services;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
-using ObdeNix.CrossSync.Helpers;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Configuration.Internal;

@@ -13,7 +13,7 @@ namespace SQLServer2MongoDb.Windows
         ObservableCollection<ConfigQuery> _queries = new ObservableCollection<ConfigQuery>();
 
         /// <summary>
-        /// Only entries of query type Query are listed. Entries of other types from the config are
+        /// Only entries of query type Main are listed. Entries of other types from the config are
         /// not shown in the grid.
         /// </summary>
         public ConfigQueryListWindow(Config config)
@@ -21,7 +21,7 @@ namespace SQLServer2MongoDb.Windows
             InitializeComponent();
             foreach (var query in config.QuerySetting.QueryList)
             {
-                if (query.Query.QueryType == ObdeNix.CrossSync.Models.QueryTypeEnum.Query)
+                if (query.Query.QueryType == Base.Enum.QueryTypeEnum.Main)
                 {
                     this._queries.Add(new ConfigQuery(query, 0, null));
                 }

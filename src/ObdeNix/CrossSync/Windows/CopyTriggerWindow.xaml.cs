@@ -1,5 +1,5 @@
 using SQLServer2MongoDb.Base;
-using ObdeNix.CrossSync.Models.TriggerModel;
+using static ObdeNix.CrossSync.Models.TriggerModel;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -38,13 +38,13 @@ namespace ObdeNix.CrossSync.Windows
 
         private void InitializeQueryListView()
         {
-            // Only read queries are listed; tabs of other query types are skipped, so the selected
+            // Only main queries are listed; tabs of other query types are skipped, so the selected
             // tab may have no entry in the list.
             var queryTabs = Global.LayoutViewModel.DisplayQueryTabs;
             var sources = new List<QueryInfo>();
             foreach (var tab in queryTabs)
             {
-                if (tab.Query.QueryType == QueryType.Read)
+                if (tab.Query.QueryType == SQLServer2MongoDb.Base.Enum.QueryTypeEnum.Main)
                 {
                     sources.Add(new QueryInfo(tab.Query.Id, tab.Query.Name));
                 }

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base;
-using SQLServer2MongoDb.Helpers;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;

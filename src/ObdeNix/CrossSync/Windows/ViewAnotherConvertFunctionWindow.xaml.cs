@@ -6,7 +6,6 @@ using System.Windows.Documents;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.Database;
 using SQLServer2MongoDb.ViewModels;
 
 namespace ObdeNix.CrossSync.Windows

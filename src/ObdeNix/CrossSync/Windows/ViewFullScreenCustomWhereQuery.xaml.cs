@@ -1,4 +1,3 @@
-using SQLServer2MongoDb.CustomControls;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.Windows.Input;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Views.Query;
 using ICSharpCode.AvalonEdit.Document;
-using ICSharpCode.AvalonEdit.Rendering;
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using SQLServer2MongoDb.Base.Enum;
 using System.Collections.ObjectModel;

@@ -329,6 +329,23 @@ namespace SQLServer2MongoDb.Views.Setting
             }
         }
         /// <summary>
+        /// Same rule as a user row: unsaved rows (Id is Guid.Empty) are left, and only Yes deletes.
+        /// </summary>
+        private void DeleteRowApiKey_Click(object sender, RoutedEventArgs e)
+        {
+            var apiKey = (sender as Control)?.Tag as ApiKey;
+            if (apiKey != null && apiKey.Id != System.Guid.Empty)
+            {
+                if (MessageBox.Show("Are you sure you want to delete this api key?",
+                    "Message", MessageBoxButton.YesNoCancel, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                {
+                    SettingViewModel model = (this.DataContext as SettingViewModel);
+                    model?.ApiKeys.Remove(apiKey);
+                    model?.DeleteApiKey(apiKey);
+                }
+            }
+        }
+        /// <summary>
         /// Both group text columns lead to the same update of the whole group.
         /// </summary>
         private void TextBox_LostFocus_1(object sender, RoutedEventArgs e)

@@ -264,7 +264,7 @@ namespace SQLServer2MongoDb.Views.Query.Components
                 }
                 else if (fieldList.Count > 1)
                 {
-                    int index = int.Parse(cbb.Tag.ToString());
+                    int index = cbb.Tag is MappingColumnInfo column ? column.Index : int.Parse(cbb.Tag.ToString());
                     var mappingModel = DataContext as MappingModelUI;
                     int safeCount = 0;
 

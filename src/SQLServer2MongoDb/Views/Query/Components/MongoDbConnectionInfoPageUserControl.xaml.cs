@@ -31,14 +31,14 @@ namespace SQLServer2MongoDb.Views.Query.Components
                 // Each server type has its own tree view, so the container is looked up in the
                 // tree that holds the found node; anything other than MongoDB or MySQL uses
                 // tableTreeView.
-                if (dataContext.ServerType == (int)ServerType.MongoDB)
+                if (dataContext.ServerType == (int)ServerTypeEnum.MongoDB)
                 {
                     // ContainerFromItem returns null when the node has no generated container, for
                     // example when nested under a collapsed parent; in that case nothing is
                     // selected.
                     myTVI = (TreeViewItem)this.collectionTreeView.ItemContainerGenerator.ContainerFromItem(foundTreeNode);
                 }
-                else if (dataContext.ServerType == (int)ServerType.MySQL)
+                else if (dataContext.ServerType == (int)ServerTypeEnum.MySQL)
                 {
                     myTVI = (TreeViewItem)this.mySQLTableTreeView.ItemContainerGenerator.ContainerFromItem(foundTreeNode);
                 }
