@@ -381,7 +381,8 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public void HandleSrcColumnChanged(MappingColumnInfo mappingColumnInfo, MongoDBFieldInfo field)
         {
-            if (field.MongoFieldDataType == null)
+            // Showing a row's current column raises this too; only a change of type goes on.
+            if (field.MongoFieldDataType == null || field.MongoFieldDataType == mappingColumnInfo.SQLColumnDataType)
             {
                 return;
             }

@@ -17,7 +17,7 @@ namespace SQLServer2MongoDb.ViewModels
     /// as a list when the reference is one-to-many. The body can also be edited in VS Code through
     /// a temporary file; its changes come back through OnContentChanged.
     /// </summary>
-    public class ConvertFieldValueViewModel : BaseViewModel
+    public class ConvertFieldValueViewModel : BaseViewModel, IDialogContent
     {
         private readonly MappingColumnInfo _columnInfo;
         private string _functionHeader;
@@ -69,6 +69,8 @@ namespace SQLServer2MongoDb.ViewModels
             }
             UpdateFunctionHeader();
             OnOpenInVSCode = new MyICommand(HandleOpenInVSCode);
+            OnSave = new MyICommand(() => OnYesClick?.Invoke());
+            OnCancel = new MyICommand(() => OnCloseClick?.Invoke());
         }
 
         #region Property
@@ -149,6 +151,16 @@ namespace SQLServer2MongoDb.ViewModels
         }
 
         public ICommand OnOpenInVSCode { get; }
+
+        public ICommand OnSave { get; }
+
+        public ICommand OnCancel { get; }
+
+        public bool ConfirmWhenClose => false;
+
+        public Action OnCloseClick { get; set; }
+
+        public Action OnYesClick { get; set; }
         #endregion
 
         /// <summary>

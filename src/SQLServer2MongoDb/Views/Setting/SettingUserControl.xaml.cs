@@ -301,13 +301,15 @@ namespace SQLServer2MongoDb.Views.Setting
             }
         }
         /// <summary>
-        /// The PasswordBox has no binding, so only the User in its Tag is passed on.
+        /// The PasswordBox has no binding, so its password is copied into the User in its Tag; a
+        /// blank box keeps the saved password.
         /// </summary>
         private void PasswordBox_LostFocus(object sender, RoutedEventArgs e)
         {
             var user = (sender as Control)?.Tag as User;
             if (user != null)
             {
+                if ((sender as PasswordBox).Password != "") user.Password = (sender as PasswordBox).Password;
                 (this.DataContext as SettingViewModel)?.UpdateUser(user);
             }
         }
