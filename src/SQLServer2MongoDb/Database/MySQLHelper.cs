@@ -76,59 +76,23 @@ namespace SQLServer2MongoDb.Database
 
         private static MySqlCommand CreateCommand(string sql, MySqlConnection connection, Dictionary<string, object> parameters)
         {
-            var command = new MySqlCommand(sql, connection);
-            command.CommandTimeout = 0;
-            if (parameters != null)
-            {
-                foreach (var parameter in parameters)
-                {
-                    command.Parameters.AddWithValue(parameter.Key.StartsWith("@") ? parameter.Key : "@" + parameter.Key, parameter.Value ?? DBNull.Value);
-                }
-            }
-            return command;
+            return DbCommandHelper.WithParameters(new MySqlCommand(sql, connection), parameters);
         }
 
         /// <summary>
-        /// Reads the rows of sql one by one through func (rowIndex starts at 0), at most limit rows
-        /// when limit is positive. With a callback each item is handed to it instead of being
-        /// returned, and a stopped query ends the read.
+        /// Reads the rows of sql through func, as DbCommandHelper.ReadRows does.
         /// </summary>
         public static List<T> GetData<T>(QueryServiceInfomation queryService, SQLConnectionModelUI connectionInfo, string sql, MemoryOptimizationCallback callback, Func<MySqlDataReader, int, T> func, int limit = -1, Dictionary<string, object> parameters = null)
         {
-            var items = new List<T>();
             using (var connection = new MySqlConnection(GetSqlConnectionString(connectionInfo)))
             {
                 connection.Open();
                 using (var command = CreateCommand(sql, connection, parameters))
                 using (var reader = command.ExecuteReader())
                 {
-                    if (callback != null && !callback.beforeSync(true, reader.HasRows))
-                    {
-                        return null;
-                    }
-                    int rowIndex = 0;
-                    while ((queryService == null || queryService.IsRunning) && (limit <= 0 || rowIndex < limit) && reader.Read())
-                    {
-                        T item = func(reader, rowIndex);
-                        rowIndex++;
-                        if (item == null)
-                        {
-                            continue;
-                        }
-                        if (callback != null)
-                        {
-                            callback.syncItem(item as QueryServiceInfomation.RowInfo);
-                            callback.releaseItem?.Invoke(item as QueryServiceInfomation.RowInfo);
-                        }
-                        else
-                        {
-                            items.Add(item);
-                        }
-                    }
-                    callback?.afterSync(rowIndex);
+                    return DbCommandHelper.ReadRows(queryService, reader, callback, func, limit);
                 }
             }
-            return items;
         }
 
         public static DataTable GetDataTable(SQLConnectionModelUI connectionInfo, string sql)
