@@ -764,7 +764,7 @@ namespace SQLServer2MongoDb.Models
                 case "clob":
                 case "blob":
                 case "binary":
-                    return typeof(byte[]).Name;
+                    return "Binary";
                 case "bit":
                     return typeof(Boolean).Name;
                 case "bigint":
@@ -784,9 +784,9 @@ namespace SQLServer2MongoDb.Models
                 case "image":
                 case "filestream":
                 case "rowversion":
-                    return typeof(byte[]).Name;
+                    return "Binary";
                 case "timestamp":
-                    return typeof(byte[]).Name;
+                    return "Binary";
                 case "float":
                     return typeof(double).Name;
                 case "int":
@@ -867,7 +867,7 @@ namespace SQLServer2MongoDb.Models
                 case "image":
                 case "filestream":
                 case "rowversion":
-                    return typeof(byte[]).Name;
+                    return "Binary";
                 case "timestamp":
                     return typeof(DateTime).Name;
                 case "float":
@@ -929,7 +929,7 @@ namespace SQLServer2MongoDb.Models
                 case "clob":
                 case "blob":
                 case "binary":
-                    return typeof(byte[]).Name;
+                    return "Binary";
                 case "bit":
                     return typeof(Boolean).Name;
                 case "bigint":
@@ -949,7 +949,7 @@ namespace SQLServer2MongoDb.Models
                 case "image":
                 case "filestream":
                 case "rowversion":
-                    return typeof(byte[]).Name;
+                    return "Binary";
                 case "timestamp":
                     return typeof(DateTime).Name;
                 case "float":

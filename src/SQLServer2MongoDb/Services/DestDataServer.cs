@@ -70,7 +70,7 @@ namespace SQLServer2MongoDb.Services {
             if (_query.SQLConnectionInfo.ServerType == (int)Models.ServerTypeEnum.MongoDB && _srcMongoDb == null && _mongoDb == null)
             {
                 _srcMongoDb = MongoDbHelper.ConnectMongoDb(_query.SQLConnectionInfo, _query.Query.Id);
-                _srcMongoDbConnection = _srcMongoDb.GetCollection(_query.SQLConnectionInfo.DatabaseName);
+                _srcMongoDbConnection = _srcMongoDb.GetCollection(_query.SQLConnectionInfo.TableName);
             }
         }
 
@@ -188,14 +188,11 @@ namespace SQLServer2MongoDb.Services {
                 case (int)Models.ServerTypeEnum.MySQL:
                     _query.AddLog(LogItem.Info("Connect to MySQL..."));
                     _mysqlConnection = MySQLHelper.ConnectToDb(_query.MongoDBConnectionInfo);
-                    // Unlike the SQL Server case, the lists are only created here when src is
-                    // null. The else branch adds to lists that were never created in this object.
+                    IdentityColumns = new List<string>();
+                    NotNullColumns = new List<string>();
+                    DateTimeZoneColumns = new List<string>();
                     if (src == null)
                     {
-                        IdentityColumns = new List<string>();
-                        NotNullColumns = new List<string>();
-                        DateTimeZoneColumns = new List<string>();
-
                         string rawQuery = $"select * from information_schema.columns where TABLE_SCHEMA = '{EscapeSqlLiteral(_query.MongoDBConnectionInfo.DatabaseName, true)}' and TABLE_NAME = '{EscapeSqlLiteral(_query.MongoDBConnectionInfo.CollectionName, true)}'";
                         DataTable infoColumnDt = MySQLHelper.GetDataTable(null, _mysqlConnection, rawQuery, null);
                         if (infoColumnDt != null && infoColumnDt.Rows.Count > 0)
@@ -268,7 +265,7 @@ namespace SQLServer2MongoDb.Services {
             // A MongoDB source is opened here only when the target is not MongoDB.
             if (_mongoDb == null && _query.SQLConnectionInfo.ServerType == (int)Models.ServerTypeEnum.MongoDB) {
                 _srcMongoDb = MongoDbHelper.ConnectMongoDb(_query.SQLConnectionInfo, _query.Query.Id);
-                _srcMongoDbConnection = _srcMongoDb.GetCollection(_query.SQLConnectionInfo.DatabaseName);
+                _srcMongoDbConnection = _srcMongoDb.GetCollection(_query.SQLConnectionInfo.TableName);
             }
         }
 

@@ -74,7 +74,7 @@ namespace SQLServer2MongoDb.Services
 
                 if (_columnDataManager != null)
                     ReleaseColumnDataObj();
-                _columnDataManager = new ColumnDataManager(_query.MappingInfo, this.selectColumnNames);
+                _columnDataManager = new ColumnDataManager(_query.MappingInfo, this.selectColumnNames) { Query = _query };
                 /// Map and convert data
                 int rowIndex = 1;
                 var rowData = new List<RowInfo>();
@@ -165,7 +165,7 @@ namespace SQLServer2MongoDb.Services
             }
             if (_columnDataManager != null)
                 ReleaseColumnDataObj();
-            _columnDataManager = new ColumnDataManager(_query.MappingInfo, this.selectColumnNames);
+            _columnDataManager = new ColumnDataManager(_query.MappingInfo, this.selectColumnNames) { Query = _query };
             List<RowInfo> rowData = ApiHelper.GetData<RowInfo>(parentQuery, _columnDataManager, null,
                       CustomApiUrl,
                       _query.SQLConnectionInfo.ApiGetTokenAddress, _query.SQLConnectionInfo.CustomApiHeaderList,
@@ -439,7 +439,7 @@ namespace SQLServer2MongoDb.Services
             _query.AddLog(LogItem.Info("Execute command " + sql));
             if (_columnDataManager != null)
                 ReleaseColumnDataObj();
-            _columnDataManager = new ColumnDataManager(_query.MappingInfo, this.selectColumnNames);
+            _columnDataManager = new ColumnDataManager(_query.MappingInfo, this.selectColumnNames) { Query = _query };
 
             List<RowInfo> rowData = null;
             if (_query.SQLConnectionInfo.ServerType == 0)

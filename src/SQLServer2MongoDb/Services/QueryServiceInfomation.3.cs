@@ -166,9 +166,10 @@ namespace SQLServer2MongoDb.Services
 
                         if (whereSqlText.Length > 0)
                         {
-                            // Removes the trailing comma left by the loop. When there are no
-                            // conditions, no WHERE clause is emitted.
-                            whereSqlText = whereSqlText.Substring(0, whereSqlText.Length - 1);
+                            // Removes the trailing comma left by the loop and joins the
+                            // conditions with AND. When there are no conditions, no WHERE clause
+                            // is emitted.
+                            whereSqlText = whereSqlText.Substring(0, whereSqlText.Length - 1).Replace(",", " AND");
                         }
 
                         var sql = $"SELECT {columnString} from {_query.MongoDBConnectionInfo.CollectionName} {(whereSqlText.Length > 0 ? "WHERE " + whereSqlText : "")}";
@@ -262,7 +263,7 @@ namespace SQLServer2MongoDb.Services
 
                         if (whereSqlText.Length > 0)
                         {
-                            whereSqlText = whereSqlText.Substring(0, whereSqlText.Length - 1);
+                            whereSqlText = whereSqlText.Substring(0, whereSqlText.Length - 1).Replace(",", " AND");
                         }
 
                         var sql = $"SELECT {columnString} from `{_query.MongoDBConnectionInfo.CollectionName}` {(whereSqlText.Length > 0 ? "WHERE " + whereSqlText : "")}";

@@ -365,7 +365,7 @@ namespace SQLServer2MongoDb.Services
                                     if (clspos == 0)
                                     {
                                         //OK found
-                                        trimCond = trimCond.Insert(i - 1, ", " + orderCondition);
+                                        trimCond = trimCond.Insert(i, ", " + orderCondition);
                                         orderCondition = trimCond;
                                         break;
                                     }

@@ -203,7 +203,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     ReleaseColumnDataObj();
                 }
-                _columnDataManager = new ColumnDataManager(_query.MappingInfo, selectColumnNames);
+                _columnDataManager = new ColumnDataManager(_query.MappingInfo, selectColumnNames) { Query = _query };
                 if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
                 {
                     rowInfos = SQLServerHelper.GetData(this, _query.SQLConnectionInfo, cmd, callback, (SqlDataReader reader, int rowIndex) =>
@@ -519,7 +519,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     ReleaseColumnDataObj();
                 }
-                _columnDataManager = new ColumnDataManager(_query.MappingInfo, selectColumnNames);
+                _columnDataManager = new ColumnDataManager(_query.MappingInfo, selectColumnNames) { Query = _query };
 
                 if (callBack != null)
                 {

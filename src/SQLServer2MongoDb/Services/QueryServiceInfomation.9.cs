@@ -67,7 +67,7 @@ namespace SQLServer2MongoDb.Services
             {
                 ReleaseColumnDataObj();
             }
-            _columnDataManager = new ColumnDataManager(_query.MappingInfo, checkedIndex);
+            _columnDataManager = new ColumnDataManager(_query.MappingInfo, checkedIndex) { Query = _query };
             // Folder mode reads at most one file per call and returns its rows. The caller keeps
             // calling until this returns null with hasDataSync set to false, which means no unread
             // file is left.
@@ -396,7 +396,7 @@ namespace SQLServer2MongoDb.Services
             {
                 ReleaseColumnDataObj();
             }
-            _columnDataManager = new ColumnDataManager(_query.MappingInfo, checkedIndex);
+            _columnDataManager = new ColumnDataManager(_query.MappingInfo, checkedIndex) { Query = _query };
 
             if (this._query.SQLConnectionInfo.IsFolderSync)
             {

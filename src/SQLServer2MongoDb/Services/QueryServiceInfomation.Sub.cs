@@ -39,7 +39,7 @@ namespace SQLServer2MongoDb.Services
                 // The manager left by the previous parent row is emptied before a new one is built
                 // for this row.
                 if (this._columnDataManager != null) { this.ReleaseColumnDataObj(); }
-                this._columnDataManager = new ColumnDataManager(this._query.MappingInfo, _selectColumnNames);
+                this._columnDataManager = new ColumnDataManager(this._query.MappingInfo, _selectColumnNames) { Query = _query };
 
                 RowInfo subRowInfo = null;
                 if (columnInfo.EnableConverter && columnInfo.ConverterFunction.IsVisibileConditionFilter)

@@ -242,7 +242,7 @@ namespace SQLServer2MongoDb.Services
                 if (_columnDataManager != null)
                     ReleaseColumnDataObj();
 
-                _columnDataManager = new ColumnDataManager(_query.MappingInfo, selectColumnNames);
+                _columnDataManager = new ColumnDataManager(_query.MappingInfo, selectColumnNames) { Query = _query };
 
                 List<RowInfo> rowInfos = ApiHelper.GetData<RowInfo>(this, _columnDataManager, callback,
                     serviceUrl,

@@ -1053,7 +1053,7 @@ namespace SQLServer2MongoDb.Services
                     case "Double":
                         return columnInfo.SQLDataTypeIsNullable ? (double?)bval.AsNullableDouble : (double?)bval.AsDouble;
                     case "Binary":
-                        return columnInfo.SQLDataTypeIsNullable ? (int?)bval.RawValue : (int?)((int)bval.RawValue);
+                        return bval.AsByteArray;
                     case "Boolean":
                         return columnInfo.SQLDataTypeIsNullable ? (bool?)bval.AsNullableBoolean : (bool?)bval.AsBoolean;
                     case "DateTime":
