@@ -245,15 +245,14 @@ namespace SQLServer2MongoDb
         }
 
         /// <summary>
-        /// When auto restart is disabled, this returns true, so isStartRetartApp stays set. The
-        /// restart is then never scheduled again in this process, even if the setting is turned on
-        /// later.
+        /// When auto restart is disabled, this returns false, so the next 4:00 check looks at the
+        /// setting again.
         /// </summary>
         private bool AutoRestartAppThread()
         {
             if (GeneralSetting.Instance.SettingData.AutoRestartApp == false)
             {
-                return true;
+                return false;
             }
             Thread tr = new Thread(new ThreadStart(() =>
             {

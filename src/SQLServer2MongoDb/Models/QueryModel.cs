@@ -338,7 +338,7 @@ namespace SQLServer2MongoDb.Models
 
             foreach (var item in this.SelectUserGroups)
             {
-                if (item.Id == group.Id)
+                if (item.Id == group.Id && item.IsSelected)
                 {
                     return true;
                 }

@@ -241,8 +241,7 @@ namespace SQLServer2MongoDb.Settings
                     else if (!isFirstOpen)
                     {
                         // An empty or missing file on a later run means the settings were lost, so
-                        // the newest backup is copied in. That copy only replaces the file;
-                        // QuerySetting stays empty for this session.
+                        // the newest backup is copied in and loaded for this session.
                         if (!GetBackupSetting())
                         {
                             MessageBox.Show($"Can't load setting file {_appDataPath}");
@@ -252,8 +251,7 @@ namespace SQLServer2MongoDb.Settings
                 }
                 catch (Exception)
                 {
-                    // Parse failures also fall back to a backup copy, with the same rule that the
-                    // copy is not read back in now.
+                    // Parse failures also fall back to a backup copy, loaded the same way.
                     if (!GetBackupSetting())
                     {
                         MessageBox.Show($"Can't load setting file {_appDataPath}");
@@ -519,8 +517,9 @@ namespace SQLServer2MongoDb.Settings
             {
                 return false;
             }
-            // Overwrites the live settings file with the chosen backup.
+            // Overwrites the live settings file with the chosen backup, which this session then uses.
             File.Copy(file, AppDataFilePath, true);
+            QuerySetting = JsonConvert.DeserializeObject<QuerySettingInfo>(File.ReadAllText(file));
             return true;
         }
         /// <summary>

@@ -335,12 +335,12 @@ namespace SQLServer2MongoDb.ViewModels {
                 _queryTabs.Remove(query);
             }
             
-            if(_queryTabs.Count > 0) {
-                SelectedQueryTabIndex = _queryTabs.Count-1;
+            UpdateDisplayQueryTabs();
+            if(DisplayQueryTabs.Count > 0) {
+                SelectedQueryTabIndex = DisplayQueryTabs.Count-1;
             } else {
                 SelectedQueryTabIndex = -1;
             }
-            UpdateDisplayQueryTabs();
             GroupSetting.Instance.OnSettingChanged();
         }
 
@@ -471,18 +471,13 @@ namespace SQLServer2MongoDb.ViewModels {
 
         /// <summary>
         /// Tabs are deep clones of the saved list, so edits do not change AppSetting until saved.
-        /// The stored index is checked against _queryTabs, not the display list.
+        /// The stored index is checked against the display list it indexes.
         /// </summary>
         public void LoadQueryTabs() {
+            var savedTabIndex = StateSetting.Instance.SelectedQueryTabIndex;
             _queryTabs.Clear();
             foreach (var query in AppSetting.Instance.QuerySetting.QueryList) {
                 this._queryTabs.Add(Util.Util.DeepClone(query));
-            }
-
-            if(_queryTabs.Count > 0 && StateSetting.Instance.SelectedQueryTabIndex != -1 && StateSetting.Instance.SelectedQueryTabIndex < _queryTabs.Count) {
-                SelectedQueryTabIndex = StateSetting.Instance.SelectedQueryTabIndex;
-            } else if(_queryTabs.Count > 0) {
-                SelectedQueryTabIndex = 0;
             }
 
             // Next process times are computed after every query is loaded, because each receives
@@ -492,6 +487,12 @@ namespace SQLServer2MongoDb.ViewModels {
             }
 
             UpdateDisplayQueryTabs();
+
+            if(DisplayQueryTabs.Count > 0 && savedTabIndex != -1 && savedTabIndex < DisplayQueryTabs.Count) {
+                SelectedQueryTabIndex = savedTabIndex;
+            } else if(DisplayQueryTabs.Count > 0) {
+                SelectedQueryTabIndex = 0;
+            }
         }
 
         public void HandleCreateQueryWizard() {
@@ -562,8 +563,11 @@ namespace SQLServer2MongoDb.ViewModels {
             usrControl.DialogWindow = null;
         }
         public void ShowSetting(string tab) {
-            DialogWindow dialog = new DialogWindow(new SettingUserControl(tab), "Setting");
+            SettingUserControl usrControl = new SettingUserControl(tab);
+            DialogWindow dialog = new DialogWindow(usrControl, "Setting");
+            usrControl.DialogWindow = dialog;
             dialog.ShowCustomDialog();
+            usrControl.DialogWindow = null;
         }
 
         public void RunQueryById(Guid queryId, CustomQueryFilter customFilter) {

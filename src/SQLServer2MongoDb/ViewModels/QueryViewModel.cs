@@ -550,10 +550,12 @@ namespace SQLServer2MongoDb.ViewModels
         }
         /// <summary>
         /// The mapping and field lists are emptied before saving, so the saved query does not keep
-        /// them. A new query is placed in the group that the layout flagged for creation.
+        /// them. The groups ticked in the dialog become the query's access groups. A new query is
+        /// placed in the group that the layout flagged for creation.
         /// </summary>
         public async void Finish()
         {
+            this.Query.SelectUserGroups = new ObservableCollection<SelectUserGroup>(this.UserGroups.Where(x => x.IsSelected));
             MappingInfo.MappingColumnInfos = new List<MappingColumnInfo>();
             InsertAndUpdateInfo.FieldList = new ObservableCollection<MappingColumnInfo>();
 
@@ -1025,7 +1027,7 @@ namespace SQLServer2MongoDb.ViewModels
                 window.Focus();
             }
 
-            var control = (sender as DialogWindow)?.DialogContent as CreateQueryWizardUserControl;
+            var control = (sender as DialogWindow)?.DialogContent as Views.Query.CreateReportUriUserControl;
             if (control != null)
             {
                 control.Destroy();

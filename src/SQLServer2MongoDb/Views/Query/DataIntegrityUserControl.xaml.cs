@@ -51,7 +51,7 @@ namespace SQLServer2MongoDb.Views.Query
 
         /// <summary>
         /// The result is built in a separate model; when validation fails the dialog stays open and
-        /// DataIntegrity keeps that rejected copy.
+        /// DataIntegrity is cleared, so closing it then saves nothing.
         /// </summary>
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
@@ -70,6 +70,7 @@ namespace SQLServer2MongoDb.Views.Query
             }
             catch (Exception ex)
             {
+                DataIntegrity = null;
                 MessageBox.Show(ex.Message);
             }
         }
