@@ -325,14 +325,14 @@ namespace SQLServer2MongoDb.WebServer
                         var datas = postData.Split('&');
                         foreach (var item in datas)
                         {
-                            var itemInfo = item.Split('=');
+                            var itemInfo = item.Split(new[] { '=' }, 2);
                             if (itemInfo.Length == 1)
                             {
-                                retVal.Add(itemInfo[0].Trim(), new RequestDataContent(true));
+                                retVal.Add(WebUtility.UrlDecode(itemInfo[0]).Trim(), new RequestDataContent(true));
                             }
                             else
                             {
-                                retVal.Add(itemInfo[0].Trim(), new RequestDataContent(itemInfo[1].Trim()));
+                                retVal.Add(WebUtility.UrlDecode(itemInfo[0]).Trim(), new RequestDataContent(WebUtility.UrlDecode(itemInfo[1]).Trim()));
                             }
                         }
                     }
@@ -412,7 +412,7 @@ namespace SQLServer2MongoDb.WebServer
             {
                 if (part.Trim().StartsWith("boundary="))
                 {
-                    return part.Substring("boundary=".Length + 1).Trim();
+                    return part.Trim().Substring("boundary=".Length).Trim('"');
                 }
             }
             return null;
@@ -468,7 +468,7 @@ namespace SQLServer2MongoDb.WebServer
 
                 if (nameEndIndex > nameStartIndex)
                 {
-                    lastIndex = sectionString.IndexOf("\r\n\r\n", nameEndIndex) + 4;
+                    lastIndex = IndexOf(section, Encoding.UTF8.GetBytes("\r\n\r\n")) + 4;
                     fieldName = sectionString.Substring(nameStartIndex, nameEndIndex - nameStartIndex);
                 }
             }

@@ -311,6 +311,12 @@ namespace SQLServer2MongoDb.WebServer {
           if (response.AcceptRanges != null) {
             context.Response.AddHeader("Accept-Ranges", response.AcceptRanges);
           }
+          if (response.LastModifier != null) {
+            //HTTP1.0
+            context.Response.AddHeader("Date", DateTime.Now.ToString("r"));
+            //HTTP1.1
+            context.Response.AddHeader("Last-Modified", response.LastModifier);
+          }
           if (response.Data != null && response.Data.Length > 0) {
             if (response.DownloadFile == null) {
               try {
@@ -323,6 +329,7 @@ namespace SQLServer2MongoDb.WebServer {
             } else {
               // The ranged path only runs when DownloadFile is set; responses with Data but no
               // DownloadFile take the branch above and are always sent whole.
+              context.Response.AddHeader("Content-Disposition", "attachment; filename*=UTF-8''" + Uri.EscapeDataString(response.DownloadFile));
               long fileSize = response.Data?.Length ?? 0;
               var reqHttpMethod = context.Request.HttpMethod; // "HEAD" || "GET"
               // A HEAD request gets the full length and status 200 but no body, so a client can
@@ -394,13 +401,6 @@ namespace SQLServer2MongoDb.WebServer {
             } catch (Exception) {
               context.Response.StatusCode = 400;
             }
-          }
-
-          if (response.LastModifier != null) {
-            //HTTP1.0
-            context.Response.AddHeader("Date", DateTime.Now.ToString("r"));
-            //HTTP1.1
-            context.Response.AddHeader("Last-Modified", response.LastModifier);
           }
 
           // A redirect sets 302 here, overriding the status from the factory; the body has already

@@ -1382,7 +1382,7 @@ namespace ObdeNix.CrossSync.Models
                         }
                     }
                 }
-                if (allData != null && allData is List<QueryServiceInfomation.RowInfo> && trigger.TriggerType == TriggerTypeEnum.SendMail && (trigger.TriggerSendMail.ToMails.Contains("data.items") || trigger.TriggerSendMail.Body.Contains("data.items") || trigger.TriggerSendMail.SendStatus.Contains("data.items")))
+                if (allData != null && allData is List<QueryServiceInfomation.RowInfo> && trigger.TriggerType == TriggerTypeEnum.API && ((Body != null && Body.Contains("data.items")) || (SendStatus != null && SendStatus.Contains("data.items"))))
                 {
                     if (!dictionary.ContainsKey("items"))
                     {
@@ -1393,7 +1393,7 @@ namespace ObdeNix.CrossSync.Models
                         dictionary["items"] = this.GetRows(allData as List<QueryServiceInfomation.RowInfo>, trigger.TriggerTime == 4);
                     }
                 }
-                if (allData != null && allData is List<SimpleColumnData[]> && trigger.TriggerType == TriggerTypeEnum.SendMail && (trigger.TriggerSendMail.ToMails.Contains("data.items") || trigger.TriggerSendMail.Body.Contains("data.items") || trigger.TriggerSendMail.SendStatus.Contains("data.items")))
+                if (allData != null && allData is List<SimpleColumnData[]> && trigger.TriggerType == TriggerTypeEnum.API && ((Body != null && Body.Contains("data.items")) || (SendStatus != null && SendStatus.Contains("data.items"))))
                 {
                     if (!dictionary.ContainsKey("items"))
                     {

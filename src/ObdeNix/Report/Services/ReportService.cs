@@ -493,7 +493,7 @@ namespace ObdeNix.Report.Services
                                         bdoc = result[j];
                                     }
 
-                                    rowInfo = RowInfoHelper.Create(bdoc, dataSource.MappingInfo, rowIndex, columnDataManager);
+                                    rowInfo = RowInfoHelper.Create(bdoc, dataSource.MappingInfo, j + 1, columnDataManager);
                                     if (rowInfo != null)
                                     {
                                         rowInfo._RowId = (uint)j;// this is temp data for order rows
@@ -982,7 +982,7 @@ namespace ObdeNix.Report.Services
             var filter = "";
             for (int i = start; i < query.Length; i++)
             {
-                if (query[i] == ' ')
+                if (i > start && !char.IsLetterOrDigit(query[i]) && query[i] != '_' && query[i] != '|')
                     break;
                 filter += query[i];
             }
