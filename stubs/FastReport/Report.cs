@@ -22,7 +22,7 @@ namespace FastReport
         public Dictionary Dictionary { get; } = new Dictionary();
 
         /// <summary>
-        /// Reads a .frx template; the table sources it declares enter the dictionary without rows.
+        /// Reads a .frx template: its name heads the report.
         /// </summary>
         public void Load(string fileName)
         {
@@ -39,11 +39,6 @@ namespace FastReport
                 _reportName = Path.GetFileNameWithoutExtension(fileName);
             }
             _preparedLines = null;
-            Dictionary.DataSources.Clear();
-            foreach (XmlElement table in doc.SelectNodes("/Report/Dictionary//TableDataSource"))
-            {
-                Dictionary.DataSources.Add(new DataSourceBase { Name = table.GetAttribute("Name"), Enabled = table.GetAttribute("Enabled") != "false" });
-            }
         }
 
         /// <summary>
@@ -69,7 +64,7 @@ namespace FastReport
             var lines = new List<string> { _reportName, string.Empty };
             foreach (var source in Dictionary.DataSources)
             {
-                if (source.Table == null || !source.Enabled)
+                if (!source.Enabled)
                 {
                     continue;
                 }

@@ -5,7 +5,6 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Input;
 using Xceed.Wpf.Toolkit.Core;
 
@@ -43,13 +42,12 @@ namespace Xceed.Wpf.Toolkit
                 (sender, e) => e.CanExecute = CurrentPage != null && CurrentPage.CanSelectNextPage && GetNextPage() != null));
             CommandBindings.Add(new CommandBinding(BackCommand,
                 (sender, e) => CurrentPage = GetPreviousPage(),
-                (sender, e) => e.CanExecute = CurrentPage != null && CurrentPage.CanSelectPreviousPage && GetPreviousPage() != null));
+                (sender, e) => e.CanExecute = CurrentPage != null && GetPreviousPage() != null));
             CommandBindings.Add(new CommandBinding(FinishCommand,
                 (sender, e) => RaiseEvent(new CancelRoutedEventArgs(FinishEvent, this)),
                 (sender, e) => e.CanExecute = CurrentPage != null && CurrentPage.CanFinish));
             CommandBindings.Add(new CommandBinding(CancelCommand,
-                (sender, e) => RaiseEvent(new RoutedEventArgs(CancelEvent, this)),
-                (sender, e) => e.CanExecute = CurrentPage == null || CurrentPage.CanCancel));
+                (sender, e) => RaiseEvent(new RoutedEventArgs(CancelEvent, this))));
 
             // The first page is entered once the host is shown, when its DataContext is set.
             Loaded += (sender, e) =>
@@ -96,10 +94,6 @@ namespace Xceed.Wpf.Toolkit
 
         private WizardPage GetNextPage()
         {
-            if (CurrentPage?.NextPage != null)
-            {
-                return CurrentPage.NextPage;
-            }
             var pages = Items.OfType<WizardPage>().ToList();
             int index = pages.IndexOf(CurrentPage);
             return index + 1 < pages.Count ? pages[index + 1] : null;
@@ -107,10 +101,6 @@ namespace Xceed.Wpf.Toolkit
 
         private WizardPage GetPreviousPage()
         {
-            if (CurrentPage?.PreviousPage != null)
-            {
-                return CurrentPage.PreviousPage;
-            }
             var pages = Items.OfType<WizardPage>().ToList();
             int index = pages.IndexOf(CurrentPage);
             return index > 0 ? pages[index - 1] : null;
@@ -122,30 +112,6 @@ namespace Xceed.Wpf.Toolkit
             newPage?.RaiseEvent(new RoutedEventArgs(WizardPage.EnterEvent, newPage));
             RaiseEvent(new RoutedEventArgs(PageChangedEvent, this));
             CommandManager.InvalidateRequerySuggested();
-        }
-    }
-
-    /// <summary>
-    /// Shows a page's button setting as a Visibility; Inherit shows the button.
-    /// </summary>
-    public sealed class WizardPageButtonVisibilityConverter : IValueConverter
-    {
-        public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
-        {
-            switch (value as WizardPageButtonVisibility?)
-            {
-                case WizardPageButtonVisibility.Collapsed:
-                    return Visibility.Collapsed;
-                case WizardPageButtonVisibility.Hidden:
-                    return Visibility.Hidden;
-                default:
-                    return Visibility.Visible;
-            }
-        }
-
-        public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
-        {
-            return Binding.DoNothing;
         }
     }
 }

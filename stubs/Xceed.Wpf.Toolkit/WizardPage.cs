@@ -18,15 +18,7 @@ namespace Xceed.Wpf.Toolkit
         public static readonly DependencyProperty DescriptionProperty = Register(nameof(Description), typeof(string), null);
         public static readonly DependencyProperty PageTypeProperty = Register(nameof(PageType), typeof(WizardPageType), WizardPageType.Exterior);
         public static readonly DependencyProperty CanSelectNextPageProperty = Register(nameof(CanSelectNextPage), typeof(bool), true);
-        public static readonly DependencyProperty CanSelectPreviousPageProperty = Register(nameof(CanSelectPreviousPage), typeof(bool), true);
         public static readonly DependencyProperty CanFinishProperty = Register(nameof(CanFinish), typeof(bool), false);
-        public static readonly DependencyProperty CanCancelProperty = Register(nameof(CanCancel), typeof(bool), true);
-        public static readonly DependencyProperty NextPageProperty = Register(nameof(NextPage), typeof(WizardPage), null);
-        public static readonly DependencyProperty PreviousPageProperty = Register(nameof(PreviousPage), typeof(WizardPage), null);
-        public static readonly DependencyProperty NextButtonVisibilityProperty = Register(nameof(NextButtonVisibility), typeof(WizardPageButtonVisibility), WizardPageButtonVisibility.Inherit);
-        public static readonly DependencyProperty BackButtonVisibilityProperty = Register(nameof(BackButtonVisibility), typeof(WizardPageButtonVisibility), WizardPageButtonVisibility.Inherit);
-        public static readonly DependencyProperty FinishButtonVisibilityProperty = Register(nameof(FinishButtonVisibility), typeof(WizardPageButtonVisibility), WizardPageButtonVisibility.Inherit);
-        public static readonly DependencyProperty CancelButtonVisibilityProperty = Register(nameof(CancelButtonVisibility), typeof(WizardPageButtonVisibility), WizardPageButtonVisibility.Inherit);
 
         /// <summary>
         /// Raised when the wizard shows this page.
@@ -70,12 +62,6 @@ namespace Xceed.Wpf.Toolkit
             set { SetValue(CanSelectNextPageProperty, value); }
         }
 
-        public bool CanSelectPreviousPage
-        {
-            get { return (bool)GetValue(CanSelectPreviousPageProperty); }
-            set { SetValue(CanSelectPreviousPageProperty, value); }
-        }
-
         /// <summary>
         /// Enables the Finish button on this page; off unless set.
         /// </summary>
@@ -83,54 +69,6 @@ namespace Xceed.Wpf.Toolkit
         {
             get { return (bool)GetValue(CanFinishProperty); }
             set { SetValue(CanFinishProperty, value); }
-        }
-
-        public bool CanCancel
-        {
-            get { return (bool)GetValue(CanCancelProperty); }
-            set { SetValue(CanCancelProperty, value); }
-        }
-
-        /// <summary>
-        /// The page Next goes to; the following page when not set.
-        /// </summary>
-        public WizardPage NextPage
-        {
-            get { return (WizardPage)GetValue(NextPageProperty); }
-            set { SetValue(NextPageProperty, value); }
-        }
-
-        /// <summary>
-        /// The page Back goes to; the preceding page when not set.
-        /// </summary>
-        public WizardPage PreviousPage
-        {
-            get { return (WizardPage)GetValue(PreviousPageProperty); }
-            set { SetValue(PreviousPageProperty, value); }
-        }
-
-        public WizardPageButtonVisibility NextButtonVisibility
-        {
-            get { return (WizardPageButtonVisibility)GetValue(NextButtonVisibilityProperty); }
-            set { SetValue(NextButtonVisibilityProperty, value); }
-        }
-
-        public WizardPageButtonVisibility BackButtonVisibility
-        {
-            get { return (WizardPageButtonVisibility)GetValue(BackButtonVisibilityProperty); }
-            set { SetValue(BackButtonVisibilityProperty, value); }
-        }
-
-        public WizardPageButtonVisibility FinishButtonVisibility
-        {
-            get { return (WizardPageButtonVisibility)GetValue(FinishButtonVisibilityProperty); }
-            set { SetValue(FinishButtonVisibilityProperty, value); }
-        }
-
-        public WizardPageButtonVisibility CancelButtonVisibility
-        {
-            get { return (WizardPageButtonVisibility)GetValue(CancelButtonVisibilityProperty); }
-            set { SetValue(CancelButtonVisibilityProperty, value); }
         }
 
         /// <summary>

@@ -4,19 +4,13 @@ namespace Xceed.Wpf.Toolkit
 {
     public enum WizardPageButtonVisibility
     {
-        /// <summary>
-        /// As the wizard shows it: visible.
-        /// </summary>
-        Inherit,
         Collapsed,
-        Hidden,
         Visible
     }
 
     public enum WizardPageType
     {
         Exterior,
-        Interior,
-        Blank
+        Interior
     }
 }

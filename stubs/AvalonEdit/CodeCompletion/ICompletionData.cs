@@ -1,7 +1,6 @@
 // Stand-in for the outside library AvalonEdit (ICSharpCode.AvalonEdit), which no package registry
 // here serves: one entry of a completion list.
 using System;
-using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 
@@ -9,8 +8,6 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
 {
     public interface ICompletionData
     {
-        ImageSource Image { get; }
-
         string Text { get; }
 
         /// <summary>
@@ -22,8 +19,6 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion
         /// Shown as the entry's tooltip.
         /// </summary>
         object Description { get; }
-
-        double Priority { get; }
 
         /// <summary>
         /// Puts the entry into the document in place of the completion segment.

@@ -1,6 +1,6 @@
 // Stand-in for the outside library AvalonEdit (ICSharpCode.AvalonEdit), which no package registry
-// here serves: a highlighting definition is only its name ("C#", "TSQL", "JavaScript" ...); the
-// stand-in editor shows plain text without colouring.
+// here serves: XAML names a highlighting ("C#", "TSQL", "JavaScript" ...), but the stand-in
+// editor shows plain text without colouring, so a definition holds nothing.
 using System;
 using System.ComponentModel;
 using System.Globalization;
@@ -13,22 +13,10 @@ namespace ICSharpCode.AvalonEdit.Highlighting
     [TypeConverter(typeof(HighlightingDefinitionTypeConverter))]
     public interface IHighlightingDefinition
     {
-        string Name { get; }
     }
 
     internal sealed class HighlightingDefinition : IHighlightingDefinition
     {
-        public HighlightingDefinition(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     /// <summary>
@@ -46,7 +34,7 @@ namespace ICSharpCode.AvalonEdit.Highlighting
             var name = value as string;
             if (name != null)
             {
-                return string.IsNullOrWhiteSpace(name) ? null : new HighlightingDefinition(name.Trim());
+                return string.IsNullOrWhiteSpace(name) ? null : new HighlightingDefinition();
             }
             return base.ConvertFrom(context, culture, value);
         }

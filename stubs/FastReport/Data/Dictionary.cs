@@ -1,6 +1,5 @@
 // Stand-in for the outside library FastReport, a report renderer that no package registry here
-// serves: the report's dictionary of data sources, those the template declares and those
-// registered from a DataSet.
+// serves: the report's dictionary of the data sources registered from a DataSet.
 using System.Collections.ObjectModel;
 using System.Data;
 
@@ -19,9 +18,6 @@ namespace FastReport.Data
     {
         public string Name { get; set; }
 
-        /// <summary>
-        /// The registered rows; null for a source the template only declares.
-        /// </summary>
         public DataTable Table { get; set; }
 
         public bool Enabled { get; set; }

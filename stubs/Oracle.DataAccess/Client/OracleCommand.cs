@@ -6,10 +6,6 @@ namespace Oracle.DataAccess.Client
 {
     public sealed class OracleCommand : IDisposable
     {
-        public OracleCommand()
-        {
-        }
-
         public OracleCommand(string commandText, OracleConnection connection)
         {
             CommandText = commandText;
@@ -25,16 +21,6 @@ namespace Oracle.DataAccess.Client
         public OracleParameterCollection Parameters { get; } = new OracleParameterCollection();
 
         public OracleDataReader ExecuteReader()
-        {
-            throw NotOpen();
-        }
-
-        public int ExecuteNonQuery()
-        {
-            throw NotOpen();
-        }
-
-        public object ExecuteScalar()
         {
             throw NotOpen();
         }

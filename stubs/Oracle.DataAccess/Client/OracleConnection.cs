@@ -2,16 +2,11 @@
 // serves and whose Oracle client cannot be had here: the client types keep the program's Oracle
 // code compiling, and opening a connection fails with a clear message.
 using System;
-using System.Data;
 
 namespace Oracle.DataAccess.Client
 {
     public sealed class OracleConnection : IDisposable
     {
-        public OracleConnection()
-        {
-        }
-
         public OracleConnection(string connectionString)
         {
             ConnectionString = connectionString;
@@ -19,21 +14,13 @@ namespace Oracle.DataAccess.Client
 
         public string ConnectionString { get; set; }
 
-        public ConnectionState State { get; private set; } = ConnectionState.Closed;
-
         public void Open()
         {
             throw new InvalidOperationException("No Oracle client (Oracle.DataAccess) is available in this build, so an Oracle database cannot be opened.");
         }
 
-        public void Close()
-        {
-            State = ConnectionState.Closed;
-        }
-
         public void Dispose()
         {
-            Close();
         }
     }
 }

@@ -12,12 +12,7 @@ namespace Oracle.DataAccess.Client
             SelectCommand = selectCommand;
         }
 
-        public OracleDataAdapter(string selectCommandText, OracleConnection connection)
-            : this(new OracleCommand(selectCommandText, connection))
-        {
-        }
-
-        public OracleCommand SelectCommand { get; set; }
+        public OracleCommand SelectCommand { get; }
 
         public int Fill(DataTable dataTable)
         {

@@ -13,19 +13,9 @@ namespace Oracle.DataAccess.Client
             Reader = reader;
         }
 
-        public int FieldCount
-        {
-            get { return Reader.FieldCount; }
-        }
-
         public object this[string name]
         {
             get { return Reader[name]; }
-        }
-
-        public object this[int i]
-        {
-            get { return Reader[i]; }
         }
 
         internal IDataReader Reader { get; }
@@ -33,21 +23,6 @@ namespace Oracle.DataAccess.Client
         public bool Read()
         {
             return Reader.Read();
-        }
-
-        public string GetName(int i)
-        {
-            return Reader.GetName(i);
-        }
-
-        public bool IsDBNull(int i)
-        {
-            return Reader.IsDBNull(i);
-        }
-
-        public void Close()
-        {
-            Reader.Close();
         }
 
         public void Dispose()

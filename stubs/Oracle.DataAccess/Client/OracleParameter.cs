@@ -6,10 +6,6 @@ namespace Oracle.DataAccess.Client
 {
     public sealed class OracleParameter
     {
-        public OracleParameter()
-        {
-        }
-
         public OracleParameter(string parameterName, object value)
         {
             ParameterName = parameterName;
