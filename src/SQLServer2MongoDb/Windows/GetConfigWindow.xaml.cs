@@ -55,18 +55,6 @@ namespace SQLServer2MongoDb.Windows
             }
         }
 
-        private void DeleteButton_Click(object sender, RoutedEventArgs e)
-        {
-            var config = GetSelectedConfig();
-            if (config == null || MessageBox.Show($"Are you sure you want to delete config \"{config.Name}\"?", "Message", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-            {
-                return;
-            }
-            _configs.Remove(config);
-            Config.SaveAll(_configs);
-            this.configDataGrid.Items.Refresh();
-        }
-
         private void GetButton_Click(object sender, RoutedEventArgs e)
         {
             var config = GetSelectedConfig();

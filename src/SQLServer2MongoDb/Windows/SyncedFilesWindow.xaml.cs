@@ -54,14 +54,6 @@ namespace SQLServer2MongoDb.Windows
                 ViewModel.SyncedFiles.Remove(item);
             }
         }
-
-        private void DeleteAllButton_Click(object sender, RoutedEventArgs e)
-        {
-            if (MessageBox.Show("Are you sure you want to delete all synced files?", "Message", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-            {
-                ViewModel.SyncedFiles.Clear();
-            }
-        }
     }
 
     public class SyncedFilesViewModel
