@@ -13,10 +13,5 @@ namespace SQLServer2MongoDb.Base
         {
             return new ComboboxItem<T>() { Value = value, Text = text };
         }
-
-        public override string ToString()
-        {
-            return Text;
-        }
     }
 }

@@ -31,10 +31,5 @@ namespace SQLServer2MongoDb.Models
         {
             return new CustomTreeViewNode() { Name = name, _onSelected = onSelected };
         }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 }

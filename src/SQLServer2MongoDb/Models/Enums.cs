@@ -7,8 +7,6 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public enum SortType
         {
-            Name = 0,
-            Created = 1,
             LastModified = 2
         }
 

@@ -20,13 +20,5 @@ namespace SQLServer2MongoDb.Models
             MongoFieldDataType = src.MongoFieldDataType;
             AllowNull = src.AllowNull;
         }
-
-        /// <summary>
-        /// The searchable field lists filter their items by this text.
-        /// </summary>
-        public override string ToString()
-        {
-            return MongoFieldName;
-        }
     }
 }

@@ -7,9 +7,6 @@ namespace SQLServer2MongoDb.Base.Enum
     public enum CSVRowDelimiterEnum
     {
         Comma = 0,
-        Tab = 1,
-        Semicolon = 2,
-        Pipe = 3,
         FixedLengthCharacter = 4
     }
 }
